@@ -1,0 +1,13 @@
+// Builds the local stand-in services (see Program.cs and the README).
+namespace LocalServices;
+
+public static class LocalServicesApp
+{
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        var app = builder.Build();
+        app.MapGet("/", () => "local stand-in services");
+        return app;
+    }
+}

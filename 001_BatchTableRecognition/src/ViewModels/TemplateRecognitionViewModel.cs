@@ -11,7 +11,7 @@ using BatchTableRecognition.Core.OCR;
 using BatchTableRecognition.Helpers;
 using BatchTableRecognition.Localization;
 using BatchTableRecognition.Models;
-using BatchTableRecognition.Models.OCR;
+using BatchTableRecognition.Core.Extensions;
 using BatchTableRecognition.Models.Template;
 using BatchTableRecognition.Models.TableGrid;
 using BatchTableRecognition.Services;

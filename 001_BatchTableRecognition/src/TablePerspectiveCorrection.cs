@@ -238,10 +238,10 @@ namespace BatchTableRecognition
                 // Pages that LongColumnPanelDetector recognises are never warped in the near-level
                 // case.
                 if (LongColumnPanelDetector.TryDetect(original) is not null) return false;
-                var source = TableStructureDetector.DetectGrids(original, enableReview: false, complexMode: false);
+                var source = TableStructureDetector.DetectGrids(original, repairLineGaps: false, restoreThinLines: false);
                 if (source.Count != 1 || source[0].Cells.Count < 20 ||
                     !source[0].StructureWarnings.Contains("存在相互重叠的逻辑单元格")) return false;
-                var target = TableStructureDetector.DetectGrids(corrected, enableReview: false, complexMode: false);
+                var target = TableStructureDetector.DetectGrids(corrected, repairLineGaps: false, restoreThinLines: false);
                 if (target.Count != 1) return false;
                 var after = target[0];
                 var before = source[0];

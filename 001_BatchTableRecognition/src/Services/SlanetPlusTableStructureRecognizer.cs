@@ -339,7 +339,7 @@ public sealed class SlanetPlusTableStructureRecognizer : ITableStructureFallback
         var largestSequence = sequences.OrderByDescending(sequence => sequence.Count).ThenByDescending(sequence => sequence.Sum(row => row.Count)).First();
         if (largestSequence.Count < 2) return null;
         var columns = largestSequence.SelectMany(row => row).ToList();
-        var padding = Math.Max(8, (int)Math.Round(medianHeight));
+        var padding = Math.Max(8, medianHeight);
         return ClampRegion(columns.Min(box => box.Left) - padding, columns.Min(box => box.Top) - padding,
             columns.Max(box => box.Right) + padding, columns.Max(box => box.Bottom) + padding, image.Size());
     }

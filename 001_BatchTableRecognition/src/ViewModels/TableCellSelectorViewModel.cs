@@ -51,15 +51,15 @@ public partial class TableCellSelectorViewModel : ObservableObject
 
     public SelectorMode Mode { get; }
 
-    public string Title => Mode == SelectorMode.Footer
+    public string Title => Mode == SelectorMode.TableHeader
         ? LocalizationService.Current["Ui.TableCellSelectorViewModel.Title.Text02"]
         : LocalizationService.Current["Ui.TableCellSelectorViewModel.Title.Text01"];
 
-    public string Description => Mode == SelectorMode.Footer
+    public string Description => Mode == SelectorMode.TableHeader
         ? LocalizationService.Current["Ui.TableCellSelectorViewModel.Description.Text02"]
         : LocalizationService.Current["Ui.TableCellSelectorViewModel.Description.Text01"];
 
-    public string RoleName => Mode == SelectorMode.Footer
+    public string RoleName => Mode == SelectorMode.TableHeader
         ? LocalizationService.Current["Ui.TableCellSelectorViewModel.RoleName.Text02"]
         : LocalizationService.Current["Ui.TableCellSelectorViewModel.RoleName.Text01"];
 

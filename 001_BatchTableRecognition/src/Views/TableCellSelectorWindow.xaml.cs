@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using BatchTableRecognition.Models.TableGrid;
 using BatchTableRecognition.ViewModels;
 using Wpf.Ui.Controls;

@@ -172,7 +172,7 @@ public partial class App
             var privacy = _host.Services.GetRequiredService<Services.PrivacyPolicyService>();
             // A prompt is shown only when the current privacy version has not been accepted;
             // declining it shuts the app down before any update check, sign-in or heartbeat.
-            if (!privacy.HasAcceptedCurrentVersion && !privacy.Show(startup: true))
+            if (!privacy.HasAcceptedCurrentVersion && !privacy.Show(requireAcceptance: true))
             {
                 Shutdown();
                 return;

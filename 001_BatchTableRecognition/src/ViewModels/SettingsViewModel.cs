@@ -409,7 +409,7 @@ namespace BatchTableRecognition.ViewModels
         }
 
         [RelayCommand]
-        private void OpenPrivacyPolicy() => _privacy.Show();
+        private void OpenPrivacyPolicy() => _privacy.Show(false);
 
         /// <summary>
         /// Only changes bound values. Theme and interface are saved through their change handlers,

@@ -41,6 +41,6 @@ public partial class PrivacyPolicyWindow : FluentWindow
     {
         // UseShellExecute is needed so the URL opens in the default browser rather than being run
         // as a file.
-        Process.Start(new ProcessStartInfo("https://ixlara.example/privacy.html") { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo(Services.PrivacyPolicyService.FullPolicyUrl) { UseShellExecute = true });
     }
 }

@@ -73,12 +73,11 @@ public class AppDialogService
     public async Task ShowMemberCenterAsync(AccountSnapshot account)
     {
         var clientConfig = await App.Services.GetRequiredService<Services.Auth.AccountContractService>().GetClientConfigAsync();
-        // There are two policy checks with opposite flags. The purchase check allows onboarding
-        // but not maintenance, and it gates the point packages. The base check allows maintenance
-        // but not onboarding, and it gates redeeming. A non-null result is the message to show,
+        // There are two policy checks with opposite flags. The purchase check gates the point
+        // packages, and the base check gates redeeming. A non-null result is the message to show,
         // and it disables the matching buttons.
-        var purchaseClientMessage = ClientPurchasePolicy.Check(clientConfig, Services.Auth.AccountContractService.CurrentClientVersion, allowMaintenance: false, allowOnboarding: true);
-        var baseClientMessage = ClientPurchasePolicy.Check(clientConfig, Services.Auth.AccountContractService.CurrentClientVersion, allowMaintenance: true, allowOnboarding: false);
+        var purchaseClientMessage = ClientPurchasePolicy.Check(clientConfig, Services.Auth.AccountContractService.CurrentClientVersion, redeem: false, pointsPurchase: true);
+        var baseClientMessage = ClientPurchasePolicy.Check(clientConfig, Services.Auth.AccountContractService.CurrentClientVersion, redeem: true, pointsPurchase: false);
         var entitlement = account.Entitlement;
         // The click handlers below capture this variable before the dialog exists. It is assigned
         // further down, before ShowAsync, so by the time any button can be clicked it refers to
@@ -682,7 +681,7 @@ public class AppDialogService
     public async Task ShowRedeemDialogAsync()
     {
         var clientConfig = await App.Services.GetRequiredService<Services.Auth.AccountContractService>().GetClientConfigAsync();
-        var blocked = ClientPurchasePolicy.Check(clientConfig, Services.Auth.AccountContractService.CurrentClientVersion, allowMaintenance: true, allowOnboarding: false);
+        var blocked = ClientPurchasePolicy.Check(clientConfig, Services.Auth.AccountContractService.CurrentClientVersion, redeem: true, pointsPurchase: false);
         if (blocked is not null)
         {
             await Info(blocked, Localization.LocalizationService.Current["Ui.AppDialogService.ShowRedeemDialogAsync.Text01"]);

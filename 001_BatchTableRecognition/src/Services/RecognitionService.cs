@@ -44,7 +44,7 @@ namespace BatchTableRecognition.Services
             using var localOnly = LocalOnlyExecution.EnterIfLocal(engine.Key);
             // Both entitlement checks run before anything is written, so a refused batch throws
             // without creating or touching the output file.
-            var batchDecision = await _entitlements.CheckBatchAsync(localOnlyDelivery: true, files.Length);
+            var batchDecision = await _entitlements.CheckBatchAsync(templateBatch: true, files.Length);
             var engineDecision = await _entitlements.CheckOcrEngineAsync(engine.Key);
             if (!batchDecision.Allowed || !engineDecision.Allowed)
                 throw new InvalidOperationException(batchDecision.Message ?? engineDecision.Message);

@@ -616,7 +616,7 @@ namespace BatchTableRecognition.ViewModels
 
         private async Task AddToPendingFilesAsync(IEnumerable<string> paths)
         {
-            var context = await _entitlements.GetCurrentAsync(promptUpgrade: false);
+            var context = await _entitlements.GetCurrentAsync(forceRefresh: false);
             var limit = context.Limits.TemplateBatchImages;
             var limitedCount = 0;
             // Paths are made absolute and de-duplicated case-insensitively before PDF expansion. A
@@ -675,7 +675,7 @@ namespace BatchTableRecognition.ViewModels
             if (limitedCount > 0)
             {
                 var decision = await _entitlements.CheckBatchAsync(
-                    promptUpgrade: true, PendingFiles.Count + limitedCount);
+                    templateBatch: true, PendingFiles.Count + limitedCount);
                 await _dialog.OfferEntitlementAsync(decision);
             }
         }
@@ -747,7 +747,7 @@ namespace BatchTableRecognition.ViewModels
             }
 
             var batchDecision = await _entitlements.CheckBatchAsync(
-                promptUpgrade: true, files.Length);
+                templateBatch: true, files.Length);
             if (!batchDecision.Allowed)
             {
                 await _dialog.OfferEntitlementAsync(batchDecision);

@@ -98,7 +98,7 @@ public sealed class AccountContractService
     public async Task<ApiResult<RedeemCodeResult>> RedeemAsync(string code, string idempotencyKey)
     {
         var config = await GetClientConfigAsync();
-        var policyError = ClientPurchasePolicy.Check(config, CurrentClientVersion, requiresFeature: true, consumable: false);
+        var policyError = ClientPurchasePolicy.Check(config, CurrentClientVersion, redeem: true, pointsPurchase: false);
         if (policyError is not null)
             return new ApiResult<RedeemCodeResult> { Success=false, Code=IxlaRa.ClientPolicies.ClientPolicyVersion.UpgradeMessage(config.MinClientVersion, CurrentClientVersion) is null ? 4002 : 2001, Message=policyError };
         return await _apiClient.PostAsync<RedeemCodeResult>("/v1/account/redeem", new { code }, idempotencyKey);
@@ -110,8 +110,8 @@ public sealed class AccountContractService
         var policyError = ClientPurchasePolicy.Check(
             config,
             CurrentClientVersion,
-            requiresFeature: false,
-            consumable: productCode.Trim().StartsWith("points.", StringComparison.OrdinalIgnoreCase));
+            redeem: false,
+            pointsPurchase: productCode.Trim().StartsWith("points.", StringComparison.OrdinalIgnoreCase));
         if (policyError is not null)
             return new ApiResult<PaymentOrderSnapshot> { Success=false, Code=IxlaRa.ClientPolicies.ClientPolicyVersion.UpgradeMessage(config.MinClientVersion, CurrentClientVersion) is null ? 4200 : 2001, Message=policyError };
         return await _apiClient.PostAsync<PaymentOrderSnapshot>(

@@ -45,7 +45,7 @@ public class OcrConfigStore : IOcrConfigStore
         else items[key] = value.Trim();
     }
 
-    public bool IsConfigured(string group, IEnumerable<string> requiredKeys)
+    public bool IsConfigured(string group, params IEnumerable<string> requiredKeys)
         => requiredKeys.All(key => !string.IsNullOrWhiteSpace(Get(group, key)));
 
     public void Save()

@@ -252,7 +252,7 @@ namespace BatchTableRecognition.ViewModels
         public string OcrSetupGuideButtonText => HasOcrSetupGuide
             ? LocalizationService.Current.Format(
                 "Ui.SettingsViewModel.OcrSetupGuideButtonText.Text01",
-                OcrSetupGuide.Create(SelectedInterface?.Key).ProviderName)
+                ("p0", OcrSetupGuide.Create(SelectedInterface?.Key).ProviderName))
             : LocalizationService.Current["Ui.AppDialogService.OfferOcrSetupWizardAsync.Text03"];
 
         /// <summary>
@@ -327,7 +327,7 @@ namespace BatchTableRecognition.ViewModels
             RefreshOcrConfigStatus();
             _dialog.ToastSuccess(LocalizationService.Current.Format(
                 "Ui.SettingsViewModel.SaveOcrConfig.Text02",
-                engine.DisplayName));
+                ("p0", engine.DisplayName)));
         }
 
         /// <summary>
@@ -384,7 +384,7 @@ namespace BatchTableRecognition.ViewModels
                 // An exception is treated as a failed preparation, so the component status shows
                 // failed instead of a misleading installed or missing state.
                 if (engine.Key == "local") RefreshLocalComponentStatus(false);
-                OcrTestStatus = LocalizationService.Current.Format("Ui.SettingsViewModel.TestConnection.Text03", ex.Message);
+                OcrTestStatus = LocalizationService.Current.Format("Ui.SettingsViewModel.TestConnection.Text03", ("p0", ex.Message));
                 await _dialog.Error(OcrTestStatus, OcrTestButtonText);
             }
             finally
@@ -482,7 +482,7 @@ namespace BatchTableRecognition.ViewModels
                     }
                 }
 
-                _dialog.ToastSuccess(LocalizationService.Current.Format("Ui.SettingsViewModel.ClearCache.Text03", files.Count));
+                _dialog.ToastSuccess(LocalizationService.Current.Format("Ui.SettingsViewModel.ClearCache.Text03", ("p0", files.Count)));
 
             }
             catch (Exception ex)

@@ -18,4 +18,8 @@ public enum OcrErrorCategory
     Image = 3,   // 图片格式/大小越界、base64 异常、单次 QPS 超限
     Server = 4,  // 服务端 5xx / 超时 / 协议错误 / 响应格式变更
     Network = 5, // VPN 未开、代理地址错、DNS/SSL 失败
+    Timeout = 6, // 请求超时（非致命，可稍后重试）
+    // 以下两项是 Auth 的细分名称，取值与 Auth 相同，所以百度目录里的 Auth 也会引导用户去控制台。
+    Credentials = Auth,       // 密钥错误、签名不匹配
+    ServiceNotEnabled = Auth, // 服务未开通
 }

@@ -16,7 +16,7 @@ public interface IOcrConfigStore
     void Set(string group, string key, string value);
 
     /// <summary>该组所需配置是否已全部填写</summary>
-    bool IsConfigured(string group, IEnumerable<string> requiredKeys);
+    bool IsConfigured(string group, params IEnumerable<string> requiredKeys);
 
     /// <summary>
     /// Set already persists on its own; Save and Reload sync the whole store with the file on disk.

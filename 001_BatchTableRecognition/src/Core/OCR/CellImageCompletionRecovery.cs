@@ -124,8 +124,8 @@ internal static partial class CellImageCompletionRecovery
 
         try
         {
-            var imageSlots = Enumerable.Repeat(Rect.Empty, slots.Count).ToArray();
-            var contentSlots = Enumerable.Repeat(Rect.Empty, slots.Count).ToArray();
+            var imageSlots = Enumerable.Repeat(default(Rect), slots.Count).ToArray();
+            var contentSlots = Enumerable.Repeat(default(Rect), slots.Count).ToArray();
             using Mat? compact = candidates.Any(c => c.UncertainMultiline)
                 ? OcrRecoveryMontage.TryCompact(montage, cropSlots, engine.PreferredRecoveryImageSize, out imageSlots, out contentSlots)
                 : null;
@@ -137,7 +137,7 @@ internal static partial class CellImageCompletionRecovery
             }
 
             var result = await session.RecognizeAsync(recognitionMat.ImEncode(".png"), token,
-                trainingEligible: false, candidates[0].Cell);
+                line: false, candidates[0].Cell);
             // If the session reports the budget as limited for the first cell, every cell in this
             // batch is marked because they shared one request.
             if (session.IsBudgetLimited(candidates[0].Cell))

@@ -67,13 +67,13 @@ internal static class MixedWidthCrossColumnRecovery
                 {
                     using var sourceImage = Render(image, c.Ink);
                     var sourceWords = await session.RecognizeAsync(
-                        sourceImage.ImEncode(), token, neighborVote: true, victim: c.Neighbor);
+                        sourceImage.ImEncode(), token, line: true, target: c.Neighbor);
                     if (sourceWords.Count != 1 || !sourceWords[0].HasConfidence ||
                         !double.IsFinite(sourceWords[0].Confidence) ||
                         sourceWords[0].Confidence is < 0.9 or > 1.0) continue;
                     using var ownerImage = Render(image, c.OwnerInk);
                     var ownerWords = await session.RecognizeAsync(
-                        ownerImage.ImEncode(), token, neighborVote: true, victim: c.Neighbor);
+                        ownerImage.ImEncode(), token, line: true, target: c.Neighbor);
                     if (ownerWords.Count == 1) Apply(grid, c, sourceWords[0], ownerWords[0]);
                 }
                 catch (OperationCanceledException) { throw; }
@@ -98,7 +98,7 @@ internal static class MixedWidthCrossColumnRecovery
         try
         {
             var words = await session.RecognizeAsync(combo.ImEncode(), token,
-                neighborVote: false, victim: candidates[0].Neighbor);
+                line: false, target: candidates[0].Neighbor);
             // The combined image is charged against the first neighbour only, so a budget limit is
             // carried over to every neighbour in the batch.
             if (session.IsBudgetLimited(candidates[0].Neighbor))

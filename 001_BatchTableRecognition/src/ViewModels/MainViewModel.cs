@@ -37,9 +37,15 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private string? availableUpdateVersion;
 
-    public MainViewModel(IServiceProvider services)
+    public MainViewModel(IServiceProvider services, Services.Updates.UpdateManifestService updates)
     {
         _services = services;
+        // The About page's badge shows the newer version the update check found.
+        updates.UpdateFound += (_, version) =>
+        {
+            AvailableUpdateVersion = version;
+            HasAvailableUpdate = true;
+        };
     }
 
     /// <summary>True while recognition or an import runs on the file page, or the template page is busy.</summary>

@@ -616,7 +616,7 @@ namespace BatchTableRecognition.ViewModels
 
         private async Task AddToPendingFilesAsync(IEnumerable<string> paths)
         {
-            var context = await _entitlements.GetCurrentAsync();
+            var context = await _entitlements.GetCurrentAsync(forceRefresh: false);
             var limit = context.Limits.TemplateBatchImages;
             var limitedCount = 0;
             // Paths are made absolute and de-duplicated case-insensitively before PDF expansion. A

@@ -1,0 +1,95 @@
+using BatchTableRecognition.Core.ImageProcessing;
+using BatchTableRecognition.Models.TableGrid;
+using BatchTableRecognition.Services;
+using OpenCvSharp;
+
+namespace BatchTableRecognition.Tests.Recognition;
+
+public class RecognitionRuleTests
+{
+    [Fact]
+    public void Detector_numbers_separate_tables_from_top_and_ignores_tiny_images()
+    {
+        using var first = TestImages.DrawTable([["a", "b"], ["c", "d"]]);
+        using var second = TestImages.DrawTable([["a", "b", "c"], ["d", "e", "f"]]);
+        using var page = new Mat(first.Rows + second.Rows, second.Cols, MatType.CV_8UC3, Scalar.White);
+        first.CopyTo(page[new Rect(0, 0, first.Cols, first.Rows)]);
+        second.CopyTo(page[new Rect(0, first.Rows, second.Cols, second.Rows)]);
+        using var tiny = new Mat(50, 50, MatType.CV_8UC3, Scalar.White);
+
+        var grids = TableStructureDetector.DetectGrids(page);
+
+        Assert.Equal([(1, 4), (2, 6)], grids.Select(g => (g.PageTableNumber, g.Cells.Count)));
+        Assert.All(grids, g => Assert.Equal(2, g.DetectedRegionCount));
+        Assert.Empty(TableStructureDetector.DetectGrids(tiny));
+    }
+
+    [Fact]
+    public void Detector_keeps_a_box_drawn_inside_a_cell_and_a_doubled_frame_out_of_the_cells()
+    {
+        using var boxed = TestImages.DrawTable([["a", "b", "c"], ["d", "e", "f"]]);
+        // A framed stamp inside the first cell (cells are 220×70 from 40,40).
+        Cv2.Rectangle(boxed, new Rect(150, 55, 90, 45), Scalar.Black, 2);
+        using var framed = TestImages.DrawTable([["a", "b", "c"]]);
+        // A second frame 12 px outside the table's own.
+        Cv2.Rectangle(framed, new Rect(28, 28, 3 * 220 + 24, 70 + 24), Scalar.Black, 2);
+
+        var boxedGrid = Assert.Single(TableStructureDetector.DetectGrids(boxed));
+        var framedGrid = Assert.Single(TableStructureDetector.DetectGrids(framed));
+
+        Assert.Equal(6, boxedGrid.Cells.Count);
+        Assert.Equal(3, framedGrid.Cells.Count);
+        Assert.All(boxedGrid.Cells.Concat(framedGrid.Cells), c => Assert.InRange(c.BoundingBox.Width, 200, 220));
+    }
+
+    [Fact]
+    public void Detector_straightens_the_outer_boundary_of_a_ruled_table()
+    {
+        using var page = TestImages.DrawTable([["a", "b"], ["c", "d"], ["e", "f"]]);
+        // The right border leans 8 px outwards from top to bottom.
+        Cv2.Line(page, new Point(480, 38), new Point(480, 252), Scalar.White, 4);
+        Cv2.Line(page, new Point(480, 40), new Point(488, 250), Scalar.Black, 2);
+        foreach (var y in new[] { 40, 110, 180, 250 })
+            Cv2.Line(page, new Point(470, y), new Point(480 + 8 * (y - 40) / 210, y), Scalar.Black, 2);
+
+        var grid = Assert.Single(TableStructureDetector.DetectGrids(page));
+
+        Assert.Single(grid.Cells.Where(c => c.ColumnIndex == 1).Select(c => c.BoundingBox.Right).Distinct());
+    }
+
+    private static ComplexTableGrid Grid(params (int Row, int Column)[] cells) => ComplexTableGrid.FromCells(
+        cells.Select(c => new TableCell { RowIndex = c.Row, ColumnIndex = c.Column, BoundingBox = new Rect(c.Column * 200, c.Row * 60, 200, 60) }));
+
+    [Fact]
+    public void Quality_evaluator_asks_for_the_fallback_on_one_row_or_repeated_positions()
+    {
+        var size = new Size(700, 300);
+        var good = TableStructureQualityEvaluator.Evaluate(Grid((0, 0), (0, 1), (0, 2), (1, 0), (1, 1), (1, 2), (2, 0), (2, 1), (2, 2)), size);
+        var oneRow = TableStructureQualityEvaluator.Evaluate(Grid((0, 0), (0, 1), (0, 2)), size);
+        var repeated = TableStructureQualityEvaluator.Evaluate(Grid((0, 0), (0, 1), (1, 0), (1, 0)), size);
+
+        Assert.Equal(1.0, good.Score, 3);
+        Assert.False(good.ShouldTryFallback);
+        Assert.Contains("只检测到单行或单列", oneRow.Warnings);
+        Assert.True(oneRow.ShouldTryFallback && oneRow.Score <= 0.6);
+        Assert.Contains("存在重复单元格位置", repeated.Warnings);
+        Assert.True(repeated.ShouldTryFallback);
+    }
+
+    [Theory]
+    [InlineData(0, "最大压力\n(MPa)", "最大压力\n(MPa)")]
+    [InlineData(1, "最大\n压力(MPa)", "最大压力\n(MPa)")]
+    [InlineData(1, "编号\n(12)", "编号(12)")]
+    [InlineData(2, " 最大\r\n压力 \n\n(MPa)", "最大压力(MPa)")]
+    [InlineData(9, "a\nb", "a\nb")]
+    public void Cell_text_line_breaks_follow_the_mode(int setting, string text, string expected) =>
+        Assert.Equal(expected, CellTextFormatting.Format(text, CellTextFormatting.Parse(setting)));
+
+    [Theory]
+    [InlineData(1, ExcelExportLayoutMode.Original)]
+    [InlineData(2, ExcelExportLayoutMode.Proportional)]
+    [InlineData(7, ExcelExportLayoutMode.Smart)]
+    [InlineData(-1, ExcelExportLayoutMode.Smart)]
+    public void Export_layout_setting_falls_back_to_smart(int setting, ExcelExportLayoutMode expected) =>
+        Assert.Equal(expected, ExcelExportLayoutOptions.ParseMode(setting));
+}

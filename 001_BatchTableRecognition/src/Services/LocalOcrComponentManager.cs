@@ -17,7 +17,7 @@ namespace BatchTableRecognition.Services;
 public sealed class LocalOcrComponentManager
 {
     public const string ManifestUrlEnvironmentVariable = "IXLARA_LOCAL_OCR_MANIFEST_URL";
-    public const string DefaultManifestUrl = "https://updates.ixlara.com/components/local-ocr/manifest.json";
+    public const string DefaultManifestUrl = "https://updates.example/components/local-ocr/manifest.json";
 
     /// <summary>Relative to the application folder, as LocalOcrBackend loads them.</summary>
     private static readonly string[] ModelFiles =

@@ -8,6 +8,7 @@ public static class LocalServicesApp
         var builder = WebApplication.CreateBuilder(args);
         var app = builder.Build();
         app.MapGet("/", () => "local stand-in services");
+        app.MapAccountServer();
         return app;
     }
 }

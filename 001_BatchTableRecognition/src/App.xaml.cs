@@ -48,6 +48,7 @@ public partial class App
             services.AddSingleton<Services.Interfaces.ILoginStorageService, Services.Auth.LoginStorageService>();
             services.AddSingleton<ViewModels.UserPanelViewModel>();
             services.AddTransient<Views.Dialogs.LoginView>();
+            services.AddSingleton<Views.Dialogs.LoginDialog>();
             services.AddTransient<ViewModels.LoginDialogViewModel>();
             services.AddTransient<Views.Dialogs.OcrSetupWizardDialog>();
             services.AddTransient<ViewModels.OcrSetupWizardViewModel>();

@@ -4,7 +4,6 @@ using System.Text;
 using BatchTableRecognition.Localization;
 using BatchTableRecognition.Models.User;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Serialization;
 
 namespace BatchTableRecognition.Services.Auth;
 
@@ -26,7 +25,6 @@ public sealed class LicenseCacheService
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BatchTableRecognition", "license.dat");
     private static readonly JsonSerializerSettings JsonSettings = new()
     {
-        ContractResolver = new CamelCasePropertyNamesContractResolver(),
         DateTimeZoneHandling = DateTimeZoneHandling.Utc,
     };
 

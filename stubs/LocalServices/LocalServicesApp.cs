@@ -10,6 +10,7 @@ public static class LocalServicesApp
         app.MapGet("/", () => "local stand-in services");
         app.MapUpdateHost();
         app.MapLocalOcrComponent();
+        app.MapAccountServer();
         return app;
     }
 }

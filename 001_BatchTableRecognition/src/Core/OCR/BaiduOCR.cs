@@ -34,7 +34,7 @@ public class BaiduOCR
 
     /// <summary>
     /// Credentials are read from the store on every access; the SDK client is rebuilt only when the
-    /// key pair changes, so edited settings apply without restart.
+    /// key pair (or the base address setting) changes, so edited settings apply without restart.
     /// </summary>
     private Ocr Client
     {
@@ -42,11 +42,13 @@ public class BaiduOCR
         {
             var apiKey = GetApiKey();
             var secretKey = GetSecretKey();
+            var baseUrl = Engines.VendorOcrEndpoints.BaiduBaseUrl;
             // The separator keeps key pairs such as "ab"+"c" and "a"+"bc" from matching.
-            var fingerprint = apiKey + "|" + secretKey;
+            var fingerprint = apiKey + "|" + secretKey + "|" + baseUrl;
             if (_client == null || _credentialFingerprint != fingerprint)
             {
-                _client = new Ocr(apiKey, secretKey);
+                // The SDK's own addresses unless a base address is set for another server.
+                _client = baseUrl == null ? new Ocr(apiKey, secretKey) : new Engines.RedirectedBaiduOcr(apiKey, secretKey, baseUrl);
                 _credentialFingerprint = fingerprint;
             }
             return _client;

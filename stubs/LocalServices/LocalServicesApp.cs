@@ -9,6 +9,7 @@ public static class LocalServicesApp
         var app = builder.Build();
         app.MapGet("/", () => "local stand-in services");
         app.MapLocalOcrComponent();
+        app.MapVendorOcr();
         return app;
     }
 }

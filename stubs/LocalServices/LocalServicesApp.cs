@@ -11,6 +11,7 @@ public static class LocalServicesApp
         app.MapUpdateHost();
         app.MapLocalOcrComponent();
         app.MapAccountServer();
+        app.MapVendorOcr();
         return app;
     }
 }

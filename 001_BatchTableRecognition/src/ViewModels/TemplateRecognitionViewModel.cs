@@ -1228,7 +1228,7 @@ namespace BatchTableRecognition.ViewModels
             }
             else if (choice == Dialog.ContentDialogResult.Secondary)
             {
-                RecognitionService.OpenResult(result.OutputPath, locate: true);
+                RecognitionService.OpenResult(result.OutputPath, openFolder: true);
             }
         }
 

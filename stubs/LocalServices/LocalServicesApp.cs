@@ -8,6 +8,8 @@ public static class LocalServicesApp
         var builder = WebApplication.CreateBuilder(args);
         var app = builder.Build();
         app.MapGet("/", () => "local stand-in services");
+        app.MapUpdateHost();
+        app.MapLocalOcrComponent();
         return app;
     }
 }

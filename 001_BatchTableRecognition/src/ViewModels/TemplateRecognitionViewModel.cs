@@ -11,7 +11,7 @@ using BatchTableRecognition.Core.OCR;
 using BatchTableRecognition.Helpers;
 using BatchTableRecognition.Localization;
 using BatchTableRecognition.Models;
-using BatchTableRecognition.Models.OCR;
+using BatchTableRecognition.Core.Extensions;
 using BatchTableRecognition.Models.Template;
 using BatchTableRecognition.Models.TableGrid;
 using BatchTableRecognition.Services;
@@ -616,7 +616,7 @@ namespace BatchTableRecognition.ViewModels
 
         private async Task AddToPendingFilesAsync(IEnumerable<string> paths)
         {
-            var context = await _entitlements.GetCurrentAsync(promptUpgrade: false);
+            var context = await _entitlements.GetCurrentAsync(forceRefresh: false);
             var limit = context.Limits.TemplateBatchImages;
             var limitedCount = 0;
             // Paths are made absolute and de-duplicated case-insensitively before PDF expansion. A
@@ -675,7 +675,7 @@ namespace BatchTableRecognition.ViewModels
             if (limitedCount > 0)
             {
                 var decision = await _entitlements.CheckBatchAsync(
-                    promptUpgrade: true, PendingFiles.Count + limitedCount);
+                    templateBatch: true, PendingFiles.Count + limitedCount);
                 await _dialog.OfferEntitlementAsync(decision);
             }
         }
@@ -747,7 +747,7 @@ namespace BatchTableRecognition.ViewModels
             }
 
             var batchDecision = await _entitlements.CheckBatchAsync(
-                promptUpgrade: true, files.Length);
+                templateBatch: true, files.Length);
             if (!batchDecision.Allowed)
             {
                 await _dialog.OfferEntitlementAsync(batchDecision);

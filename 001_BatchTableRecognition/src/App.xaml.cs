@@ -156,7 +156,7 @@ public partial class App
             Localization.LocalizationService.Current.Initialize();
 
             // 应用主题初始化
-            if (Enum.TryParse<Wpf.Ui.Appearance.ApplicationTheme>(Properties.Settings.Default.Theme, out var theme))
+            if (Enum.TryParse<Wpf.Ui.Appearance.ApplicationTheme>(BatchTableRecognition.Properties.Settings.Default.Theme, out var theme))
             {
                 Wpf.Ui.Appearance.ApplicationThemeManager.Apply(theme, Wpf.Ui.Controls.WindowBackdropType.Mica, true);
             }

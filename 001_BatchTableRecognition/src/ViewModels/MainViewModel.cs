@@ -48,15 +48,10 @@ public partial class MainViewModel : ObservableObject
         };
     }
 
-    /// <summary>True while recognition or an import runs on the file page, or the template page is busy.</summary>
-    public bool HasActiveOperation
-    {
-        get
-        {
-            var files = _services.GetRequiredService<FileRecognitionViewModel>();
-            return files.IsRunning || files.IsImporting || _services.GetRequiredService<TemplateRecognitionViewModel>().IsBusy;
-        }
-    }
+    /// <summary>True while the file page recognises, imports or exports, or the template page is busy.</summary>
+    public bool HasActiveOperation =>
+        _services.GetRequiredService<FileRecognitionViewModel>().HasActiveOperation ||
+        _services.GetRequiredService<TemplateRecognitionViewModel>().IsBusy;
 
     public ObservableCollection<object> MenuItems => _menuItems ??=
     [

@@ -48,6 +48,7 @@ public partial class App
             services.AddSingleton<Services.Interfaces.ILoginStorageService, Services.Auth.LoginStorageService>();
             services.AddSingleton<ViewModels.UserPanelViewModel>();
             services.AddTransient<Views.Dialogs.LoginView>();
+            services.AddSingleton<Views.Dialogs.LoginDialog>();
             services.AddTransient<ViewModels.LoginDialogViewModel>();
             services.AddTransient<Views.Dialogs.OcrSetupWizardDialog>();
             services.AddTransient<ViewModels.OcrSetupWizardViewModel>();
@@ -155,7 +156,7 @@ public partial class App
             Localization.LocalizationService.Current.Initialize();
 
             // 应用主题初始化
-            if (Enum.TryParse<Wpf.Ui.Appearance.ApplicationTheme>(Properties.Settings.Default.Theme, out var theme))
+            if (Enum.TryParse<Wpf.Ui.Appearance.ApplicationTheme>(BatchTableRecognition.Properties.Settings.Default.Theme, out var theme))
             {
                 Wpf.Ui.Appearance.ApplicationThemeManager.Apply(theme, Wpf.Ui.Controls.WindowBackdropType.Mica, true);
             }

@@ -10,6 +10,8 @@ public static class LocalServicesApp
         app.MapGet("/", () => "local stand-in services");
         app.MapUpdateHost();
         app.MapLocalOcrComponent();
+        app.MapAccountServer();
+        app.MapVendorOcr();
         return app;
     }
 }

@@ -13,9 +13,8 @@ public sealed class PdfAndAuditTests : IDisposable
     public void Dispose() => Directory.Delete(_root, true);
 
     /// <summary>A PDF with one page per drawn image, each drawn to fill an A4 page.</summary>
-    private string MakePdf(string name, params Mat[] pages)
+    internal static string MakePdf(string path, params Mat[] pages)
     {
-        var path = Path.Combine(_root, name);
         using (var stream = File.Create(path))
         using (var document = SKDocument.CreatePdf(stream))
             foreach (var page in pages)
@@ -32,7 +31,7 @@ public sealed class PdfAndAuditTests : IDisposable
     [Fact]
     public async Task A_pdf_becomes_one_page_image_per_page_and_other_inputs_pass_through()
     {
-        var pdf = MakePdf("two pages.pdf", TestImages.DrawTable([["A", "B"], ["1", "2"]]), TestImages.DrawText("Page two"));
+        var pdf = MakePdf(Path.Combine(_root, "two pages.pdf"), TestImages.DrawTable([["A", "B"], ["1", "2"]]), TestImages.DrawText("Page two"));
         var broken = Path.Combine(_root, "broken.pdf");
         File.WriteAllText(broken, "not a pdf");
         var image = Path.Combine(_root, "scan.png");

@@ -57,6 +57,33 @@ public class RecognitionRuleTests
         Assert.Single(grid.Cells.Where(c => c.ColumnIndex == 1).Select(c => c.BoundingBox.Right).Distinct());
     }
 
+    [Fact]
+    public async Task A_photographed_page_is_flattened_before_its_table_is_read()
+    {
+        using var paper = new Mat(700, 1000, MatType.CV_8UC3, Scalar.White);
+        using (var table = TestImages.DrawTable([["a", "b", "c"], ["d", "e", "f"], ["g", "h", "i"]]))
+            table.CopyTo(paper[new Rect(60, 120, table.Cols, table.Rows)]);
+        // The sheet lies on a dark desk, seen at an angle: its far edge is shorter.
+        using var warp = Cv2.GetPerspectiveTransform(
+            new[] { new Point2f(0, 0), new Point2f(999, 0), new Point2f(999, 699), new Point2f(0, 699) },
+            new[] { new Point2f(260, 120), new Point2f(1040, 140), new Point2f(1180, 820), new Point2f(110, 800) });
+        using var photo = new Mat();
+        Cv2.WarpPerspective(paper, photo, warp, new Size(1300, 950), InterpolationFlags.Linear, BorderTypes.Constant, new Scalar(40, 50, 60));
+        var path = Path.Combine(Path.GetTempPath(), $"photo-{Guid.NewGuid():N}.png");
+        photo.SaveImage(path);
+        try
+        {
+            var images = new ImageService(null);
+            using var page = await images.LoadAndCorrectAsync(path);
+            var grid = await images.GetComplexTableGridAsync(page);
+
+            Assert.Equal(9, grid.Cells.Count);
+            // The page is cut out of the desk: about as wide as the sheet's near edge.
+            Assert.InRange(page.Width, 1000, 1150);
+        }
+        finally { File.Delete(path); }
+    }
+
     private static ComplexTableGrid Grid(params (int Row, int Column)[] cells) => ComplexTableGrid.FromCells(
         cells.Select(c => new TableCell { RowIndex = c.Row, ColumnIndex = c.Column, BoundingBox = new Rect(c.Column * 200, c.Row * 60, 200, 60) }));
 

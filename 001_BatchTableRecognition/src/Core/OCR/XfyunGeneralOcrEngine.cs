@@ -22,7 +22,6 @@ public sealed class XfyunGeneralOcrEngine : IOcrEngine
     public const string ApiSecretField = "apiSecret";
     private const string ServiceId = "sf8e6aca1";
     /// <summary>Base64 of the image may be at most 4 MB, which is about 3 MiB of raw bytes.</summary>
-    private const int MaxUploadBytes = 3 * 1024 * 1024;
 
     private readonly IOcrConfigStore _configStore;
     private readonly IHttpClientFactory _httpClientFactory;
@@ -77,7 +76,8 @@ public sealed class XfyunGeneralOcrEngine : IOcrEngine
         if (!IsConfigured)
             throw new OcrEngineException(OcrErrorCategory.Credentials, MissingConfigMessage, isFatal: true);
 
-        var upload = PrepareUpload(imageBytes);
+        // Images over 3 MiB are re-encoded as the promotion engine does.
+        var upload = XfyunPromotionOcrEngine.PrepareUpload(imageBytes);
         var body = new JObject
         {
             ["header"] = new JObject { ["app_id"] = _configStore.Get(ConfigGroup, AppIdField), ["status"] = 3 },
@@ -194,27 +194,4 @@ public sealed class XfyunGeneralOcrEngine : IOcrEngine
         [0x42, 0x4D, ..] => "bmp",
         _ => "jpg",
     };
-
-    /// <summary>
-    /// Images of up to 3 MiB are sent unchanged; larger ones are re-encoded as JPEG at falling
-    /// quality until one fits (as the promotion engine does).
-    /// </summary>
-    private static byte[] PrepareUpload(byte[] imageBytes)
-    {
-        if (imageBytes.Length <= MaxUploadBytes)
-            return imageBytes;
-
-        using var mat = Cv2.ImDecode(imageBytes, ImreadModes.Color);
-        if (mat.Empty())
-            throw new OcrEngineException(OcrErrorCategory.Image, LocalizationService.Current["Ui.XfyunPromotionOcrEngine.PrepareUpload.Text01"]);
-
-        for (var quality = 85; quality >= 35; quality -= 10)
-        {
-            Cv2.ImEncode(".jpg", mat, out var encoded, [new ImageEncodingParam(ImwriteFlags.JpegQuality, quality)]);
-            if (encoded.Length <= MaxUploadBytes)
-                return encoded;
-        }
-
-        throw new OcrEngineException(OcrErrorCategory.Image, LocalizationService.Current["Ui.XfyunPromotionOcrEngine.PrepareUpload.Text02"]);
-    }
 }

@@ -120,7 +120,7 @@ public sealed class XfyunPromotionOcrEngine : IOcrEngine
     /// Images of up to 3 MiB are sent unchanged; larger ones are re-encoded as JPEG at quality 85,
     /// 75, 65, 55, 45 and 35 until one fits.
     /// </summary>
-    private static byte[] PrepareUpload(byte[] imageBytes)
+    internal static byte[] PrepareUpload(byte[] imageBytes)
     {
         if (imageBytes.Length <= MaxUploadBytes)
             return imageBytes;

@@ -131,8 +131,6 @@ public partial class FileRecognitionViewModel : ObservableObject
     private bool HasSelectedFile => SelectedFile != null;
     private bool HasSelectedCell => SelectedCell != null;
 
-    // ---- Import ----
-
     [RelayCommand(CanExecute = nameof(CanEditQueue))]
     private async Task Import()
     {
@@ -292,8 +290,6 @@ public partial class FileRecognitionViewModel : ObservableObject
         item.Image = BitmapHelper.RotateQuarterTurn(item.Thumbnail, item.ManualRotationQuarterTurns);
     }
 
-    // ---- Queue ----
-
     [RelayCommand(CanExecute = nameof(HasSelectedEditableFile))]
     private void RemoveSelected()
     {
@@ -352,8 +348,6 @@ public partial class FileRecognitionViewModel : ObservableObject
         file.Status = string.Empty;
     }
 
-    // ---- Duplicates ----
-
     [RelayCommand(CanExecute = nameof(CanRecognize))]
     private async Task AuditDuplicates()
     {
@@ -402,8 +396,6 @@ public partial class FileRecognitionViewModel : ObservableObject
         if (SelectedFile != null && !Files.Contains(SelectedFile))
             SelectedFile = Files.FirstOrDefault();
     }
-
-    // ---- Recognition ----
 
     /// <summary>Recognises every queued file that has no result yet.</summary>
     [RelayCommand(CanExecute = nameof(CanRecognize))]
@@ -518,6 +510,9 @@ public partial class FileRecognitionViewModel : ObservableObject
                 cts.Token,
                 () => _entitlements.AuthorizeBatchExecutionAsync(false, files.Count, engine.Key));
 
+            // Files the cancel kept from starting are marked like the ones it stopped.
+            if (result.Canceled)
+                MarkCanceled(files.Skip(result.Started));
             var succeeded = files.Count(file => file.RecognitionCompleted);
             Status = result.FatalError != null
                 ? LocalizationService.Current.Format("Ui.FileRecognitionViewModel.RecognizeFilesAsync.Text04", ("p0", result.FatalError.Message))
@@ -529,8 +524,7 @@ public partial class FileRecognitionViewModel : ObservableObject
         catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
             // Cancelled before any file was started.
-            foreach (var file in files.Where(file => !file.RecognitionCompleted))
-                file.Status = LocalizationService.Current["Ui.FileRecognitionViewModel.CommitFile.Text03"];
+            MarkCanceled(files);
             Status = LocalizationService.Current.Format("Ui.FileRecognitionViewModel.RecognizeFilesAsync.Text03", ("p0", 0), ("p1", files.Count));
             return new BatchExecutionResult { Canceled = true };
         }
@@ -543,6 +537,12 @@ public partial class FileRecognitionViewModel : ObservableObject
             IsRunning = false;
             ExportResultsCommand.NotifyCanExecuteChanged();
         }
+    }
+
+    private static void MarkCanceled(IEnumerable<FileOcrItem> files)
+    {
+        foreach (var file in files)
+            file.Status = LocalizationService.Current["Ui.FileRecognitionViewModel.CommitFile.Text03"];
     }
 
     /// <summary>
@@ -667,8 +667,6 @@ public partial class FileRecognitionViewModel : ObservableObject
         }
     }
 
-    // ---- Restored table ----
-
     partial void OnSelectedFileChanged(FileOcrItem? oldValue, FileOcrItem? newValue)
     {
         if (oldValue != null)
@@ -748,8 +746,6 @@ public partial class FileRecognitionViewModel : ObservableObject
             Dialog.ToastError(LocalizationService.Current.Format("Ui.FileRecognitionViewModel.CopyResults.Text02", ("p0", ex.Message)));
         }
     }
-
-    // ---- Export ----
 
     [RelayCommand(CanExecute = nameof(CanExport))]
     private async Task ExportResults()

@@ -27,6 +27,7 @@ public sealed class UpdateTests : IDisposable
         services.AddSingleton(provider => new UpdatePackageDownloader(provider.GetRequiredService<IHttpClientFactory>(), _root));
         services.AddSingleton(new AnnouncementHistoryService(_root));
         services.AddSingleton<UpdateManifestService>();
+        services.AddSingleton<ViewModels.MainViewModel>();
         _services = services.BuildServiceProvider();
     }
 
@@ -43,15 +44,16 @@ public sealed class UpdateTests : IDisposable
     public async Task A_newer_manifest_is_an_update_and_its_announcement_is_recorded_once()
     {
         var service = _services.GetRequiredService<UpdateManifestService>();
-        string? badge = null;
-        service.UpdateFound += (_, version) => badge = version;
+        // The About page's badge binds to the main view model.
+        var main = _services.GetRequiredService<ViewModels.MainViewModel>();
 
         var first = await service.FindUpdateAsync(CancellationToken.None);
         var second = await service.FindUpdateAsync(CancellationToken.None);
 
         Assert.Equal("1.1.0", first?.Version);
         Assert.NotNull(second);
-        Assert.Equal("1.1.0", badge);
+        Assert.True(main.HasAvailableUpdate);
+        Assert.Equal("1.1.0", main.AvailableUpdateVersion);
         var entry = Assert.Single(await _services.GetRequiredService<AnnouncementHistoryService>().GetAllAsync());
         Assert.Equal("release-1.1.0", entry.Id);
         Assert.False(entry.IsRead);

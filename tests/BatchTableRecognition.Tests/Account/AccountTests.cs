@@ -21,17 +21,7 @@ public sealed class AccountTests : IDisposable
     {
         Environment.SetEnvironmentVariable(ApiEndpoints.BaseUrlEnvironmentVariable, fixture.BaseUrl + "/api");
         var services = new ServiceCollection();
-        services.AddSingleton<IAuthService, AuthService>();
-        services.AddSingleton<IUserService, UserService>();
-        // login.dat is DPAPI-protected, which Linux lacks.
-        services.AddSingleton<ILoginStorageService>(_storage);
-        services.AddSingleton<DeviceIdentityService>();
-        services.AddSingleton<LicenseCacheService>();
-        services.AddSingleton<AccountContractService>();
-        services.AddSingleton<EntitlementPolicyService>();
-        services.AddHttpClient<ApiClient>();
-        services.AddTransient<LocalOnlyHttpGuard>();
-        services.ConfigureHttpClientDefaults(b => b.AddHttpMessageHandler<LocalOnlyHttpGuard>());
+        services.AddAccountServices(_storage);
         _services = services.BuildServiceProvider();
     }
 
@@ -191,13 +181,5 @@ public sealed class AccountTests : IDisposable
         Assert.False(string.IsNullOrEmpty(error));
         Assert.False(cache.TryLoad(null, out var loaded, out _));
         Assert.Null(loaded);
-    }
-
-    private sealed class MemoryLoginStorage : ILoginStorageService
-    {
-        private LoginCache? _cache;
-        public void Save(LoginCache token) => _cache = token;
-        public LoginCache? Load() => _cache;
-        public void Clear() => _cache = null;
     }
 }

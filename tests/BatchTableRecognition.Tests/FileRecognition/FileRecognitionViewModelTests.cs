@@ -33,17 +33,7 @@ public sealed class FileRecognitionViewModelTests : IDisposable
         Environment.SetEnvironmentVariable(VendorOcrEndpoints.BaiduBaseUrlEnvironmentVariable, fixture.BaseUrl + "/baidu");
         var keys = VendorOcrKeys.From(fixture.App.Configuration);
         var services = new ServiceCollection();
-        services.AddSingleton<IAuthService, AuthService>();
-        services.AddSingleton<IUserService, UserService>();
-        // login.dat is DPAPI-protected, which Linux lacks.
-        services.AddSingleton<ILoginStorageService, MemoryLoginStorage>();
-        services.AddSingleton<DeviceIdentityService>();
-        services.AddSingleton<LicenseCacheService>();
-        services.AddSingleton<AccountContractService>();
-        services.AddSingleton<EntitlementPolicyService>();
-        services.AddHttpClient<ApiClient>();
-        services.AddTransient<LocalOnlyHttpGuard>();
-        services.ConfigureHttpClientDefaults(b => b.AddHttpMessageHandler<LocalOnlyHttpGuard>());
+        services.AddAccountServices();
         services.AddSingleton<IOcrConfigStore, OcrConfigStore>();
         // The only engine here, so the factory's current engine falls back to it.
         services.AddSingleton<IOcrEngine, BaiduGeneralOcrEngine>();
@@ -230,13 +220,5 @@ public sealed class FileRecognitionViewModelTests : IDisposable
         Assert.Same(vm.RestoredRows[0].Cells[0], vm.RestoredRows[0].Cells[1]);
         Assert.Equal("", vm.RestoredRows[2].Cells[0].Text);
         Assert.Equal(string.Join(Environment.NewLine, "Fruit\t", "Apple\t12", "\t7"), vm.BuildResultText());
-    }
-
-    private sealed class MemoryLoginStorage : ILoginStorageService
-    {
-        private LoginCache? _cache;
-        public void Save(LoginCache token) => _cache = token;
-        public LoginCache? Load() => _cache;
-        public void Clear() => _cache = null;
     }
 }

@@ -34,17 +34,7 @@ public sealed class TableRecognitionTests : IDisposable
         Environment.SetEnvironmentVariable(ApiEndpoints.BaseUrlEnvironmentVariable, fixture.BaseUrl + "/api");
         Environment.SetEnvironmentVariable(VendorOcrEndpoints.BaiduBaseUrlEnvironmentVariable, fixture.BaseUrl + "/baidu");
         var services = new ServiceCollection();
-        services.AddSingleton<IAuthService, AuthService>();
-        services.AddSingleton<IUserService, UserService>();
-        // login.dat is DPAPI-protected, which Linux lacks.
-        services.AddSingleton<ILoginStorageService, MemoryLoginStorage>();
-        services.AddSingleton<DeviceIdentityService>();
-        services.AddSingleton<LicenseCacheService>();
-        services.AddSingleton<AccountContractService>();
-        services.AddSingleton<EntitlementPolicyService>();
-        services.AddHttpClient<ApiClient>();
-        services.AddTransient<LocalOnlyHttpGuard>();
-        services.ConfigureHttpClientDefaults(b => b.AddHttpMessageHandler<LocalOnlyHttpGuard>());
+        services.AddAccountServices();
         services.AddSingleton<IOcrConfigStore, OcrConfigStore>();
         services.AddSingleton<IOcrEngine, BaiduGeneralOcrEngine>();
         services.AddSingleton<IOcrEngineFactory, OcrEngineFactory>();
@@ -201,13 +191,5 @@ public sealed class TableRecognitionTests : IDisposable
 
         Assert.True(candidate.SkipRepeatedHeader);
         Assert.Equal("Item|Count|Nut|12|Bolt|40|Washer|30|Screw|85", Texts(merged));
-    }
-
-    private sealed class MemoryLoginStorage : ILoginStorageService
-    {
-        private LoginCache? _cache;
-        public void Save(LoginCache token) => _cache = token;
-        public LoginCache? Load() => _cache;
-        public void Clear() => _cache = null;
     }
 }

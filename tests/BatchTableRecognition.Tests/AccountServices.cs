@@ -1,0 +1,36 @@
+using BatchTableRecognition.Models.User;
+using BatchTableRecognition.Services;
+using BatchTableRecognition.Services.Auth;
+using BatchTableRecognition.Services.Interfaces;
+using BatchTableRecognition.Services.Network;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BatchTableRecognition.Tests;
+
+/// <summary>The account services as App.xaml.cs registers them, with the sign-in kept in memory.</summary>
+public static class AccountServices
+{
+    public static IServiceCollection AddAccountServices(this IServiceCollection services, ILoginStorageService? storage = null)
+    {
+        services.AddSingleton<IAuthService, AuthService>();
+        services.AddSingleton<IUserService, UserService>();
+        // login.dat is DPAPI-protected, which Linux lacks.
+        services.AddSingleton<ILoginStorageService>(storage ?? new MemoryLoginStorage());
+        services.AddSingleton<DeviceIdentityService>();
+        services.AddSingleton<LicenseCacheService>();
+        services.AddSingleton<AccountContractService>();
+        services.AddSingleton<EntitlementPolicyService>();
+        services.AddHttpClient<ApiClient>();
+        services.AddTransient<LocalOnlyHttpGuard>();
+        services.ConfigureHttpClientDefaults(b => b.AddHttpMessageHandler<LocalOnlyHttpGuard>());
+        return services;
+    }
+}
+
+public sealed class MemoryLoginStorage : ILoginStorageService
+{
+    private LoginCache? _cache;
+    public void Save(LoginCache token) => _cache = token;
+    public LoginCache? Load() => _cache;
+    public void Clear() => _cache = null;
+}

@@ -21,7 +21,6 @@ public sealed class XfyunGeneralOcrEngine : IOcrEngine
     public const string ApiKeyField = "apiKey";
     public const string ApiSecretField = "apiSecret";
     private const string ServiceId = "sf8e6aca1";
-    /// <summary>Base64 of the image may be at most 4 MB, which is about 3 MiB of raw bytes.</summary>
 
     private readonly IOcrConfigStore _configStore;
     private readonly IHttpClientFactory _httpClientFactory;

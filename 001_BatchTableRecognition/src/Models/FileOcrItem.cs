@@ -12,7 +12,8 @@ public partial class FileOcrItem : ObservableObject
     public string FilePath { get; set; } = string.Empty;
     public string SourceFilePath { get; set; } = string.Empty;
     public int? SourcePageNumber { get; set; }
-    public bool HasDetectedTable { get; set; }
+    [ObservableProperty]
+    private bool hasDetectedTable;
     public bool RecognitionCompleted { get; set; }
     public int ManualRotationQuarterTurns { get; set; }
     public System.Windows.Media.Imaging.BitmapSource? Thumbnail { get; set; }

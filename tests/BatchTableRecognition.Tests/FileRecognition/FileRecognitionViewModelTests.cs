@@ -188,17 +188,25 @@ public sealed class FileRecognitionViewModelTests : IDisposable
         var vm = ViewModel;
         var table = Write("table.png", TestImages.DrawTable([["Apple", "Pear"], ["Lemon", "Grape"]]));
         File.Copy(table, Path.Combine(_directory, "table copy.png"));
+        // A PDF page as the program renders it (A4 at 300 DPI): a ruled table in the top third of a white sheet.
+        var sheet = new Mat(3508, 2480, MatType.CV_8UC3, Scalar.White);
+        using (var drawn = TestImages.DrawTable([["Date", "Amount"], ["May 1", "120"], ["May 2", "75"], ["May 3", "310"]], 1100, 250))
+            drawn.CopyTo(sheet[new Rect(0, 0, drawn.Width, drawn.Height)]);
+        var page = Write("page.png", sheet);
+        File.Copy(page, Path.Combine(_directory, "page copy.png"));
         await vm.AddFilesAsync([table, Path.Combine(_directory, "table copy.png"),
             Write("other.png", TestImages.DrawText("Invoice 2048", "Total 99", "Paid")),
-            Write("blank.png", new Mat(400, 400, MatType.CV_8UC3, Scalar.White))]);
+            Write("blank.png", new Mat(400, 400, MatType.CV_8UC3, Scalar.White)),
+            page, Path.Combine(_directory, "page copy.png")]);
 
         var scan = await vm.ScanDuplicatesAsync(vm.Files.ToList());
 
-        var group = Assert.Single(scan.Groups);
-        Assert.Equal(["table.png", "table copy.png"], group.Members.Select(m => m.File.FileName));
-        Assert.Equal([true, true, false, false], vm.Files.Select(f => f.IsDuplicateSuspect));
-        Assert.Equal(group.Members[1].Note, vm.Files[1].DuplicateNote);
-        Assert.True(vm.Files[3].IsFlatImage);
+        Assert.Equal(2, scan.Groups.Count);
+        Assert.Equal(["table.png", "table copy.png"], scan.Groups[0].Members.Select(m => m.File.FileName));
+        Assert.Equal(["page.png", "page copy.png"], scan.Groups[1].Members.Select(m => m.File.FileName));
+        Assert.Equal([true, true, false, false, true, true], vm.Files.Select(f => f.IsDuplicateSuspect));
+        Assert.Equal(scan.Groups[0].Members[1].Note, vm.Files[1].DuplicateNote);
+        Assert.Equal([false, false, false, true, false, false], vm.Files.Select(f => f.IsFlatImage));
     }
 
     [Fact]

@@ -346,6 +346,7 @@ public partial class FileRecognitionView : Page
         // selection.
         row.IsSelected = true;
         dataGrid.ContextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint;
+        dataGrid.ContextMenu.PlacementTarget = dataGrid;
         dataGrid.ContextMenu.IsOpen = true;
     }
 

@@ -26,6 +26,9 @@ public static class ImageTextReader
     /// <summary>Returns the lines read, or null when the bytes are not an image.</summary>
     public static async Task<IReadOnlyList<ReadLine>?> ReadAsync(byte[] image, CancellationToken cancellationToken = default)
     {
+        // Decode throws on bytes that aren't an image; DecodeBounds reads them as empty.
+        if (SKBitmap.DecodeBounds(image).Width <= 0)
+            return null;
         using var bitmap = SKBitmap.Decode(image);
         if (bitmap is null)
             return null;

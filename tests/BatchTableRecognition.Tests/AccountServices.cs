@@ -3,6 +3,7 @@ using BatchTableRecognition.Services;
 using BatchTableRecognition.Services.Auth;
 using BatchTableRecognition.Services.Interfaces;
 using BatchTableRecognition.Services.Network;
+using LocalServices;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BatchTableRecognition.Tests;
@@ -24,6 +25,17 @@ public static class AccountServices
         services.AddTransient<LocalOnlyHttpGuard>();
         services.ConfigureHttpClientDefaults(b => b.AddHttpMessageHandler<LocalOnlyHttpGuard>());
         return services;
+    }
+
+    /// <summary>Signs a new account in with the code the stand-in account server sent; returns its e-mail.</summary>
+    public static async Task<string> SignInAsync(this IServiceProvider services)
+    {
+        var email = $"u{Guid.NewGuid():N}@example.test";
+        var auth = services.GetRequiredService<IAuthService>();
+        Assert.True((await auth.SendCodeAsync(email)).Success);
+        var login = await auth.LoginAsync(email, AccountServer.SentCode(email)!);
+        Assert.True(login.Success, login.Message);
+        return email;
     }
 }
 

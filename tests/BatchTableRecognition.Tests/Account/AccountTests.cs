@@ -29,14 +29,7 @@ public sealed class AccountTests : IDisposable
 
     private T Get<T>() where T : notnull => _services.GetRequiredService<T>();
 
-    private async Task<string> SignInAsync()
-    {
-        var email = $"u{Guid.NewGuid():N}@example.test";
-        Assert.True((await Get<IAuthService>().SendCodeAsync(email)).Success);
-        var login = await Get<IAuthService>().LoginAsync(email, AccountServer.SentCode(email)!);
-        Assert.True(login.Success, login.Message);
-        return email;
-    }
+    private Task<string> SignInAsync() => _services.SignInAsync();
 
     [Fact]
     public async Task Signing_in_with_the_mailed_code_signs_the_user_in_until_sign_out()

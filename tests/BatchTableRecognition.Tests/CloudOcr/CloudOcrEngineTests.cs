@@ -88,6 +88,18 @@ public class CloudOcrEngineTests
         Assert.False((await _factory.GetEngine(key).TestConnectionAsync()).Ok);
     }
 
+    [Theory]
+    [InlineData("baidu_general")]
+    [InlineData("tencent_general")]
+    [InlineData("xfyun_general")]
+    public async Task Bytes_that_are_not_an_image_are_the_vendor_s_image_error(string key)
+    {
+        var error = await Assert.ThrowsAsync<OcrEngineException>(() => _factory.GetEngine(key).RecognizeWithBoxAsync("not an image"u8.ToArray()));
+
+        Assert.Equal(OcrErrorCategory.Image, error.Category);
+        Assert.False(error.IsFatal);
+    }
+
     [Fact]
     public async Task Tencent_no_text_answer_passes_the_connection_test()
     {

@@ -6,7 +6,6 @@ using BatchTableRecognition.Models;
 using BatchTableRecognition.Models.TableGrid;
 using BatchTableRecognition.Models.User;
 using BatchTableRecognition.Services;
-using BatchTableRecognition.Services.Auth;
 using BatchTableRecognition.Services.Interfaces;
 using BatchTableRecognition.Services.Network;
 using BatchTableRecognition.ViewModels;
@@ -55,13 +54,7 @@ public sealed class FileRecognitionViewModelTests : IDisposable
     private FileRecognitionViewModel ViewModel => _services.GetRequiredService<FileRecognitionViewModel>();
 
     /// <summary>A signed-in (registered) account may use its own Baidu keys.</summary>
-    private async Task SignInAsync()
-    {
-        var email = $"u{Guid.NewGuid():N}@example.test";
-        var auth = _services.GetRequiredService<IAuthService>();
-        Assert.True((await auth.SendCodeAsync(email)).Success);
-        Assert.True((await auth.LoginAsync(email, AccountServer.SentCode(email)!)).Success);
-    }
+    private Task SignInAsync() => _services.SignInAsync();
 
     private string Write(string name, Mat image)
     {

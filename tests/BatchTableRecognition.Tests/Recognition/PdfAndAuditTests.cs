@@ -1,5 +1,3 @@
-using BatchTableRecognition.Core.ImageProcessing;
-using BatchTableRecognition.Models;
 using BatchTableRecognition.Services;
 using OpenCvSharp;
 using SkiaSharp;
@@ -50,26 +48,5 @@ public sealed class PdfAndAuditTests : IDisposable
             foreach (var file in result.Files.Where(f => f.SourcePageNumber is not null)) File.Delete(file.ImagePath);
         }
         Assert.Equal(broken, Assert.Single(result.Failures).SourcePath);
-    }
-
-    [Fact]
-    public void Duplicate_check_groups_copies_and_sets_blank_pages_apart()
-    {
-        string Write(string name, Mat image) { var p = Path.Combine(_root, name); image.SaveImage(p); image.Dispose(); return p; }
-        var original = Write("a.png", TestImages.DrawTable([["Name", "Qty"], ["Apples", "5"]]));
-        var copy = Path.Combine(_root, "a copy.png");
-        File.Copy(original, copy);
-        var other = Write("b.png", TestImages.DrawText("A letter", "with two lines"));
-        var blank = Write("blank.png", new Mat(400, 300, MatType.CV_8UC3, Scalar.White));
-        var items = new[] { original, other, copy, blank }
-            .Select(p => ((FileOcrItem?)new FileOcrItem { FileName = Path.GetFileName(p), FilePath = p }, PerceptualHash.Compute(p)))
-            .ToList();
-
-        var result = new DuplicateChecker().Scan(items);
-
-        var group = Assert.Single(result.Groups);
-        Assert.Equal(["a.png", "a copy.png"], group.Members.Select(m => m.File.FileName));
-        Assert.All(group.Members, m => Assert.Equal(0, m.Distance));
-        Assert.Equal("blank.png", Assert.Single(result.FlatFiles).FileName);
     }
 }

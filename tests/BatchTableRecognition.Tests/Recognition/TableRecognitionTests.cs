@@ -6,7 +6,6 @@ using BatchTableRecognition.Models.Template;
 using BatchTableRecognition.Models.User;
 using BatchTableRecognition.Models.TableGrid;
 using BatchTableRecognition.Services;
-using BatchTableRecognition.Services.Auth;
 using BatchTableRecognition.Services.Interfaces;
 using BatchTableRecognition.Services.Network;
 using DocumentFormat.OpenXml.Packaging;
@@ -87,16 +86,6 @@ public sealed class TableRecognitionTests : IDisposable
     private static string Texts(IEnumerable<TableCell> cells) =>
         string.Join("|", cells.OrderBy(c => c.RowIndex).ThenBy(c => c.ColumnIndex).Select(c => c.Text));
 
-    [Fact]
-    public async Task A_drawn_ruled_table_becomes_a_grid_whose_cells_hold_the_drawn_text()
-    {
-        var grid = await ReadAsync(Save(DrawMergedTable(), "table.png"));
-
-        Assert.Equal("Name|Qty|Price|Apples|12|Pears|75|30", Texts(grid.Cells));
-        var merged = Assert.Single(grid.Cells, cell => cell.ColumnSpan == 2);
-        Assert.Equal((1, 0), (merged.RowIndex, merged.ColumnIndex));
-    }
-
     private static Dictionary<string, string> ReadSheet(SpreadsheetDocument document, string? name = null)
     {
         var workbook = document.WorkbookPart!;
@@ -108,9 +97,10 @@ public sealed class TableRecognitionTests : IDisposable
     }
 
     [Fact]
-    public async Task Original_layout_export_writes_the_grid_text_and_merges()
+    public async Task A_drawn_ruled_table_becomes_a_grid_of_the_drawn_text_and_its_Original_layout_export_keeps_text_and_merges()
     {
         var grid = await ReadAsync(Save(DrawMergedTable(), "table.png"));
+        Assert.Equal("Name|Qty|Price|Apples|12|Pears|75|30", Texts(grid.Cells));
         var path = Path.Combine(_root, "table.xlsx");
 
         new ExcelExportService().ExportTable(path, grid.Cells, "T", new ExcelExportLayoutOptions(ExcelExportLayoutMode.Original));
@@ -127,9 +117,7 @@ public sealed class TableRecognitionTests : IDisposable
     public async Task A_saved_template_applied_to_two_pages_writes_one_workbook_with_both()
     {
         // Sign in: the batch and the Baidu engine (own keys) need a registered account.
-        var email = $"u{Guid.NewGuid():N}@example.test";
-        await Get<IAuthService>().SendCodeAsync(email);
-        Assert.True((await Get<IAuthService>().LoginAsync(email, AccountServer.SentCode(email)!)).Success);
+        await _services.SignInAsync();
         // The template, as the template page saves it from the sample's grid: the order number's
         // cell as an anchor, the header cells of the item columns, each with its export name.
         var sample = await ReadAsync(Save(TestImages.DrawTable([["No", "A17"], ["Item", "Count"], ["Bolt", "4"]]), "sample.png"));

@@ -119,21 +119,10 @@ public abstract class TencentOcrEngineBase : IOcrEngine
     /// Like the Baidu test: a blank image sent for real. Tencent answers it with ImageNoText, which
     /// recognition turns into an empty list, so a working key passes.
     /// </summary>
-    public async Task<OcrTestResult> TestConnectionAsync(CancellationToken cancellationToken = default)
-    {
-        if (!IsConfigured)
-            return OcrTestResult.Fail(LocalizationService.Current["Ui.TencentOcrEngineBase.TestConnectionAsync.Text01"],
-                OcrErrorCategory.Credentials);
-        try
-        {
-            await RecognizeWithBoxAsync(VendorOcrHttp.BlankTestImage(), cancellationToken);
-            return OcrTestResult.Success(LocalizationService.Current["Ui.TencentOcrEngineBase.TestConnectionAsync.Text02"]);
-        }
-        catch (OcrEngineException oex)
-        {
-            return OcrTestResult.Fail(oex.Message, oex.Category);
-        }
-    }
+    public Task<OcrTestResult> TestConnectionAsync(CancellationToken cancellationToken = default)
+        => VendorOcrHttp.TestWithBlankImageAsync(this,
+            LocalizationService.Current["Ui.TencentOcrEngineBase.TestConnectionAsync.Text01"],
+            LocalizationService.Current["Ui.TencentOcrEngineBase.TestConnectionAsync.Text02"], cancellationToken);
 
     /// <summary>
     /// Box = hull of Polygon (ItemPolygon when there is none); Confidence arrives as 0-100.

@@ -137,21 +137,10 @@ public sealed class XfyunGeneralOcrEngine : IOcrEngine
     }
 
     /// <summary>Like the Baidu test: a blank image sent for real, which checks the keys and the network.</summary>
-    public async Task<OcrTestResult> TestConnectionAsync(CancellationToken cancellationToken = default)
-    {
-        if (!IsConfigured)
-            return OcrTestResult.Fail(LocalizationService.Current["Ui.XfyunGeneralOcrEngine.TestConnectionAsync.Text01"],
-                OcrErrorCategory.Credentials);
-        try
-        {
-            await RecognizeWithBoxAsync(VendorOcrHttp.BlankTestImage(), cancellationToken);
-            return OcrTestResult.Success(LocalizationService.Current["Ui.XfyunGeneralOcrEngine.TestConnectionAsync.Text02"]);
-        }
-        catch (OcrEngineException oex)
-        {
-            return OcrTestResult.Fail(oex.Message, oex.Category);
-        }
-    }
+    public Task<OcrTestResult> TestConnectionAsync(CancellationToken cancellationToken = default)
+        => VendorOcrHttp.TestWithBlankImageAsync(this,
+            LocalizationService.Current["Ui.XfyunGeneralOcrEngine.TestConnectionAsync.Text01"],
+            LocalizationService.Current["Ui.XfyunGeneralOcrEngine.TestConnectionAsync.Text02"], cancellationToken);
 
     private static OcrWord ToOcrWord(JToken line)
     {

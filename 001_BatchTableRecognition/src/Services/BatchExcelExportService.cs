@@ -80,7 +80,7 @@ public sealed class BatchExcelExportService
                 baseName += LocalizationService.Current["Ui.BatchExcelExportService.CreateBatches.Text02"];
                 tables.Add((baseName, Snapshot(service.BuildMergedCells(chain, confirmed))));
             }
-            else if (file.DetectedGrids.Count > 0)
+            else if (file.DetectedGrids.Any(grid => grid.Cells.Count > 0))
             {
                 // Each non-empty grid becomes its own sheet named with a 1-based index; empty
                 // grids are skipped, so indexes can have gaps.
@@ -96,7 +96,7 @@ public sealed class BatchExcelExportService
                 tables.Add((baseName, Snapshot(file.Cells)));
             }
 
-            // A file whose grids are all empty yields no tables and therefore no batch.
+            // A file with no non-empty grid and no cells yields no tables and therefore no batch.
             if (tables.Count > 0)
                 batches.Add(new ExcelExportBatch(baseName, tables));
         }

@@ -96,7 +96,8 @@ internal sealed record ExcelTableLayout(double[] ColumnWidths, double[] RowHeigh
             var available = textWidths.Skip(cell.ColumnIndex).Take(cell.ColumnSpan).Sum();
             if (available >= required)
                 continue;
-            var span = Enumerable.Range(cell.ColumnIndex, cell.ColumnSpan).ToArray();
+            var span = Enumerable.Range(cell.ColumnIndex, cell.ColumnSpan)
+                .Where(column => column < columnCount).ToArray();
             // The shortfall is split in proportion to each column's source-width weight, so wider
             // source columns absorb more. Example: weights 1.2 and 0.8 with a 50 px shortfall add
             // 30 and 20.
@@ -164,6 +165,7 @@ internal sealed record ExcelTableLayout(double[] ColumnWidths, double[] RowHeigh
         if (string.IsNullOrEmpty(cell.Text))
             return MinimumRowHeight;
         var contentWidth = Enumerable.Range(cell.ColumnIndex, cell.ColumnSpan)
+            .Where(column => column < widths.Count)
             .Sum(column => widths[column]);
         // At least 1 px is kept, so FormatLine never receives zero or a negative width.
         var width = Math.Max(1, contentWidth - HorizontalPadding);

@@ -229,7 +229,7 @@ namespace BatchTableRecognition.Services
                 var resolvedHeaders = ResolveCells(grid, tableHeaders);
 
                 // anchors
-                var anchorValues = ExtractAnchors(grid, resolvedAnchors);
+                var anchorValues = ExtractAnchors(grid, anchors);
 
                 var documentCells = documentFieldTemplates
                     .Select(field => DocumentFieldExtractor.Extract(field, words, scaleX, scaleY))

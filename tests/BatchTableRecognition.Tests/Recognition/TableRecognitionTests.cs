@@ -74,6 +74,14 @@ public sealed class TableRecognitionTests : IDisposable
         return image;
     }
 
+    /// <summary>Erases the walls between the first row's three cells.</summary>
+    private static Mat MergeTopRow(Mat image)
+    {
+        Cv2.Rectangle(image, new Rect(255, 42, 10, 66), Scalar.White, -1);
+        Cv2.Rectangle(image, new Rect(475, 42, 10, 66), Scalar.White, -1);
+        return image;
+    }
+
     private async Task<ComplexTableGrid> ReadAsync(string path)
     {
         var images = new ImageService(null);
@@ -114,7 +122,7 @@ public sealed class TableRecognitionTests : IDisposable
     }
 
     [Fact]
-    public async Task A_saved_template_applied_to_two_pages_writes_one_workbook_with_both()
+    public async Task A_saved_template_applied_to_three_pages_writes_one_workbook_with_all()
     {
         // Sign in: the batch and the Baidu engine (own keys) need a registered account.
         await _services.SignInAsync();
@@ -141,6 +149,9 @@ public sealed class TableRecognitionTests : IDisposable
             {
                 Save(TestImages.DrawTable([["No", "B21"], ["Item", "Count"], ["Nut", "12"], ["Washer", "30"]]), "page1.png"),
                 Save(TestImages.DrawTable([["No", "C34"], ["Item", "Count"], ["Screw", "8"]]), "page2.png"),
+                // The order number's row is one merged cell: no cell stands at the anchor's row and
+                // column, so the cell under the anchor's box is read.
+                Save(MergeTopRow(TestImages.DrawTable([["No D56"], ["Item", "Count", "Note"], ["Pin", "40", "-"]])), "page3.png"),
             };
             var output = Path.Combine(_root, "batch.xlsx");
 
@@ -148,13 +159,13 @@ public sealed class TableRecognitionTests : IDisposable
                 new ObservableCollection<TableCell>(saved.Anchors.Select(Cell)), new ObservableCollection<TableCell>(saved.Headers.Select(Cell)),
                 new ObservableCollection<DocumentField>(saved.DocumentFields!), new Progress<OcrProgress>(), output);
 
-            Assert.Equal((2, 0, true), (result.Succeeded, result.FailedCount, result.SaveSucceeded));
+            Assert.Equal((3, 0, true), (result.Succeeded, result.FailedCount, result.SaveSucceeded));
             using var document = SpreadsheetDocument.Open(output, false);
             var anchors = ReadSheet(document, "Anchors");
             var tables = ReadSheet(document, "Tables");
-            Assert.Equal(["Order", "B21", "C34"], new[] { "B1", "B2", "B3" }.Select(r => anchors[r]));
-            Assert.Equal(["Item|Count", "Nut|12", "Washer|30", "Screw|8"],
-                Enumerable.Range(1, 4).Select(r => tables["B" + r] + "|" + tables["C" + r]));
+            Assert.Equal(["Order", "B21", "C34", "No D56"], new[] { "B1", "B2", "B3", "B4" }.Select(r => anchors[r]));
+            Assert.Equal(["Item|Count", "Nut|12", "Washer|30", "Screw|8", "Pin|40"],
+                Enumerable.Range(1, 5).Select(r => tables["B" + r] + "|" + tables["C" + r]));
         }
         finally { store.Delete(template.Id); }
     }

@@ -28,7 +28,7 @@ using DialogSaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using DialogOpenFolderDialog = Microsoft.Win32.OpenFolderDialog;
 using Dialog = Wpf.Ui.Controls;
 using Timer = System.Timers.Timer;
-using Image = OpenCvSharp.Mat;
+using Mat = OpenCvSharp.Mat;
 using Point = System.Windows.Point;
 using Rect = OpenCvSharp.Rect;
 using Size = System.Drawing.Size;
@@ -84,7 +84,7 @@ namespace BatchTableRecognition.ViewModels
         private CancellationTokenSource _cts;
         private string _templateImagePath;
         private Size _templateImageSize;
-        private Image _templateThumb;
+        private Mat _templateThumb;
 
         [NotifyCanExecuteChangedFor(nameof(UpdateTemplateCommand))]
         [ObservableProperty]
@@ -936,7 +936,7 @@ namespace BatchTableRecognition.ViewModels
         /// row, column and cell counts.
         /// </summary>
         private static string GetTemplateMismatchReason(
-            Image image,
+            Mat image,
             ComplexTableGrid grid,
             IReadOnlyList<TableCell> configuredCells,
             IReadOnlyList<TableCell> templateGridCells,

@@ -10,7 +10,6 @@ using BatchTableRecognition.Localization;
 using BatchTableRecognition.Services;
 using BatchTableRecognition.Services.Updates;
 using BatchTableRecognition.ViewModels;
-using NavigationEventArgs = System.Windows.Navigation.RequestNavigateEventArgs;
 using Wpf.Ui;
 
 namespace BatchTableRecognition.Views.Pages;
@@ -72,7 +71,7 @@ public partial class AboutOverviewPage
         await OpenSupportEmailAsync();
     }
 
-    private async void SupportEmail_RequestNavigate(object sender, NavigationEventArgs e)
+    private async void SupportEmail_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
     {
         // Marked handled so WPF does not also try to navigate to the mailto link.
         e.Handled = true;

@@ -4,7 +4,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using BatchTableRecognition.Localization;
 using Wpf.Ui.Appearance;
-using WpfColors = System.Windows.Media.Color;
+using WpfColor = System.Windows.Media.Color;
 
 namespace BatchTableRecognition.Views.Windows;
 
@@ -93,14 +93,14 @@ public partial class UpdateDownloadWindow
             ApplicationThemeManager.GetAppTheme() == ApplicationTheme.HighContrast;
         var dark = ApplicationThemeManager.GetAppTheme() == ApplicationTheme.Dark;
         var background = highContrast ? SystemColors.WindowColor : dark
-            ? WpfColors.FromRgb(32, 32, 32) : WpfColors.FromRgb(249, 249, 249);
+            ? WpfColor.FromRgb(32, 32, 32) : WpfColor.FromRgb(249, 249, 249);
         var foreground = highContrast ? SystemColors.WindowTextColor : dark
-            ? WpfColors.FromRgb(245, 245, 245) : WpfColors.FromRgb(27, 27, 27);
+            ? WpfColor.FromRgb(245, 245, 245) : WpfColor.FromRgb(27, 27, 27);
         // Rebuilds each color from RGB alone, which drops alpha, so system colors can never make
         // the window translucent.
-        Background = new SolidColorBrush(WpfColors.FromRgb(
+        Background = new SolidColorBrush(WpfColor.FromRgb(
             background.R, background.G, background.B));
-        Foreground = new SolidColorBrush(WpfColors.FromRgb(
+        Foreground = new SolidColorBrush(WpfColor.FromRgb(
             foreground.R, foreground.G, foreground.B));
         ContentRoot.Background = Background;
     }

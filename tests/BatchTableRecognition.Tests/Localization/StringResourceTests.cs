@@ -13,7 +13,7 @@ public class StringResourceTests
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
         while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "BatchTableRecognition.sln")))
             directory = directory.Parent;
-        return Path.Combine(directory!.FullName, "001_BatchTableRecognition", "src");
+        return Path.Combine(directory!.FullName, "BatchTableRecognition", "src");
     }
 
     private static IEnumerable<string> Sources() =>

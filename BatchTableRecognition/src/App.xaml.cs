@@ -207,8 +207,8 @@ public partial class App
             var localization = Localization.LocalizationService.Current;
             MessageBox.Show(
                 localization["Ui.App.OnStartup.Text01"] +
-                localization.Format("Ui.App.OnStartup.Text02", ("p0", (object)GetInnermostMessage(ex))) +
-                localization.Format("Ui.App.OnStartup.Text03", ("p0", (object)logPath)),
+                localization.Format("Ui.App.OnStartup.Text02", ("p0", GetInnermostMessage(ex))) +
+                localization.Format("Ui.App.OnStartup.Text03", ("p0", logPath)),
                 localization["Ui.App.OnStartup.Text04"], MessageBoxButton.OK, MessageBoxImage.Error);
             // Exit code -1 marks a failed startup.
             Shutdown(-1);
@@ -259,8 +259,8 @@ public partial class App
         var localization = Localization.LocalizationService.Current;
         MessageBox.Show(
             localization["Ui.App.OnDispatcherUnhandledException.Text01"] +
-            localization.Format("Ui.App.OnStartup.Text02", ("p0", (object)e.Exception.Message)) +
-            localization.Format("Ui.App.OnStartup.Text03", ("p0", (object)logPath)),
+            localization.Format("Ui.App.OnStartup.Text02", ("p0", e.Exception.Message)) +
+            localization.Format("Ui.App.OnStartup.Text03", ("p0", logPath)),
             localization["Ui.App.OnDispatcherUnhandledException.Text02"], MessageBoxButton.OK, MessageBoxImage.Error);
         // Marking the exception as handled keeps the app running after the error dialog is shown.
         e.Handled = true;

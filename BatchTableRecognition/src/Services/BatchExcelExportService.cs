@@ -88,7 +88,7 @@ public sealed class BatchExcelExportService
                 {
                     var cells = file.DetectedGrids[index].Cells;
                     if (cells.Count > 0)
-                        tables.Add((LocalizationService.Current.Format("Ui.BatchExcelExportService.CreateBatches.Text03", ("p0", (object)baseName), ("p1", (object)(index + 1))), Snapshot(cells)));
+                        tables.Add((LocalizationService.Current.Format("Ui.BatchExcelExportService.CreateBatches.Text03", ("p0", baseName), ("p1", index + 1)), Snapshot(cells)));
                 }
             }
             else if (file.Cells?.Count > 0)

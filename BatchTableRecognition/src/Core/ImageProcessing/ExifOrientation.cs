@@ -38,7 +38,6 @@ public static class ExifOrientation
 
     private static int Read(BinaryReader reader)
     {
-        var stream = reader.BaseStream;
         var header = reader.ReadBytes(2);
         if (header.Length < 2) return Normal;
 
@@ -153,8 +152,7 @@ public static class ExifOrientation
             if (stream.Position + 12 > stream.Length) return Normal;
 
             int tag = ReadUInt16(reader, littleEndian);
-            int type = ReadUInt16(reader, littleEndian);
-            _ = type;
+            _ = ReadUInt16(reader, littleEndian); // type
             _ = ReadUInt32(reader, littleEndian); // count
             uint valueOrOffset = ReadUInt32(reader, littleEndian);
 

@@ -62,7 +62,7 @@ public sealed class FreePoolOcrEngine(ApiClient apiClient, AccountContractServic
     {
         var config = await accounts.GetClientConfigAsync();
         return config.FreePool.Enabled
-            ? OcrTestResult.Success(LocalizationService.Current.Format("Ui.FreePoolOcrEngine.TestConnectionAsync.Text01", ("p0", (object)(config.FreePool.MaxImageBytes / 1024)), ("p1", (object)config.FreePool.MaxLongEdge)))
+            ? OcrTestResult.Success(LocalizationService.Current.Format("Ui.FreePoolOcrEngine.TestConnectionAsync.Text01", ("p0", config.FreePool.MaxImageBytes / 1024), ("p1", config.FreePool.MaxLongEdge)))
             : OcrTestResult.Fail(LocalizationService.Current["Ui.FreePoolOcrEngine.RecognizeWithBoxAsync.Text01"], OcrErrorCategory.Server);
     }
 

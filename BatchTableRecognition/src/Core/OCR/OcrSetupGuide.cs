@@ -85,8 +85,8 @@ public static class OcrSetupGuide
     private static OcrSetupStep CreateFinalStep(string fields, string provider) => new()
     {
         Title = LocalizationService.Current["Ui.OcrSetupGuide.CreateFinalStep.Text01"],
-        Points = [LocalizationService.Current["Ui.OcrSetupGuide.CreateFinalStep.Text02"], LocalizationService.Current.Format("Ui.OcrSetupGuide.CreateFinalStep.Text03", ("p0", (object)fields)), LocalizationService.Current["Ui.OcrSetupGuide.CreateFinalStep.Text04"], LocalizationService.Current.Format("Ui.OcrSetupGuide.CreateFinalStep.Text05", ("p0", (object)provider))],
+        Points = [LocalizationService.Current["Ui.OcrSetupGuide.CreateFinalStep.Text02"], LocalizationService.Current.Format("Ui.OcrSetupGuide.CreateFinalStep.Text03", ("p0", fields)), LocalizationService.Current["Ui.OcrSetupGuide.CreateFinalStep.Text04"], LocalizationService.Current.Format("Ui.OcrSetupGuide.CreateFinalStep.Text05", ("p0", provider))],
         ActionText = LocalizationService.Current["Ui.OcrSetupGuide.CreateFinalStep.Text06"], NavigateToSettings = true,
-        ImageFile = "step4.png", ImageCaption = LocalizationService.Current.Format("Ui.OcrSetupGuide.CreateFinalStep.Text07", ("p0", (object)provider))
+        ImageFile = "step4.png", ImageCaption = LocalizationService.Current.Format("Ui.OcrSetupGuide.CreateFinalStep.Text07", ("p0", provider))
     };
 }

@@ -19,10 +19,10 @@ namespace BatchTableRecognition.Core.ImageProcessing
             // Label 0 is the background, so scanning starts at 1.
             for (int i = 1; i < stats.Rows; i++)
             {
-                int x = stats.Get<int>(i, 0);
-                int y = stats.Get<int>(i, 1);
-                int w = stats.Get<int>(i, 2);
-                int h = stats.Get<int>(i, 3);
+                int x = stats.Get<int>(i, (int)ConnectedComponentsTypes.Left);
+                int y = stats.Get<int>(i, (int)ConnectedComponentsTypes.Top);
+                int w = stats.Get<int>(i, (int)ConnectedComponentsTypes.Width);
+                int h = stats.Get<int>(i, (int)ConnectedComponentsTypes.Height);
 
                 if (w < 15 || h < 15) continue;
 

@@ -160,7 +160,7 @@ internal static class LongColumnPanelDetector
         left = rails[0];
         right = rails[^1];
         using var tableMask = new Mat(image.Size(), MatType.CV_8UC1, Scalar.Black);
-        var columnArray = Cluster(
+        var lineYs = Cluster(
             horizontalSegments.Where(s => s.Y >= headerTop && s.Y <= bodyBottom).Select(s => s.Y),
             tolerance * 2);
         foreach (int x in rails)
@@ -169,7 +169,7 @@ internal static class LongColumnPanelDetector
             int columnStart = column.Min(b => b.Top);
             // FirstOrDefault(columnStart) falls back to the rail's own top when no horizontal
             // lines were found.
-            int nearestY = columnArray.OrderBy(v => Math.Abs(v - columnStart)).FirstOrDefault(columnStart);
+            int nearestY = lineYs.OrderBy(v => Math.Abs(v - columnStart)).FirstOrDefault(columnStart);
             // A rail snaps to the nearest horizontal line only when that line is within tolerance.
             // The result is never placed above the header.
             int columnTop = Math.Max(headerTop,
@@ -183,7 +183,7 @@ internal static class LongColumnPanelDetector
 
         // 只有横跨至少两列、且每列覆盖率达到 80% 的横线才作为记录行分隔线。
         var yBands = new int[rails.Count - 1];
-        foreach (var y in columnArray)
+        foreach (var y in lineYs)
         {
             if (y <= headerTop + tolerance * 2 || y >= bodyBottom - tolerance * 2
                 || Math.Abs(y - bodyTop) <= tolerance * 2)
@@ -348,8 +348,8 @@ internal static class LongColumnPanelDetector
         int count = Cv2.ConnectedComponentsWithStats(mask, labels, stats, centroids);
         // Label 0 is the background, so it is skipped.
         return Enumerable.Range(1, count - 1)
-            .Select(i => new Rect(stats.At<int>(i, 0), stats.At<int>(i, 1),
-                stats.At<int>(i, 2), stats.At<int>(i, 3))).ToArray();
+            .Select(i => new Rect(stats.At<int>(i, (int)ConnectedComponentsTypes.Left), stats.At<int>(i, (int)ConnectedComponentsTypes.Top),
+                stats.At<int>(i, (int)ConnectedComponentsTypes.Width), stats.At<int>(i, (int)ConnectedComponentsTypes.Height))).ToArray();
     }
 
     private static List<int> Cluster(IEnumerable<int> coordinates, int tolerance)

@@ -77,13 +77,13 @@ public static class OcrTableStructureRefiner
         // With a median spacing of 40, any gap below 24 or above 66 means the rows are uneven and
         // the result is discarded.
         if (spacings.Any(s => s < spacing * 0.6 || s > spacing * 1.65)) return null;
-        using Mat cutHorizontal = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(1, Math.Max(40, image.Height / 3)));
-        using Mat lineCut = new();
-        Cv2.MorphologyEx(ink, lineCut, MorphTypes.Open, cutHorizontal);
+        using Mat vertical = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(1, Math.Max(40, image.Height / 3)));
+        using Mat verticalLines = new();
+        Cv2.MorphologyEx(ink, verticalLines, MorphTypes.Open, vertical);
         // Long horizontal and vertical rules are removed before gap counting so that borders
         // crossing every row cannot fill or fake a gutter.
         Cv2.Subtract(ink, lines, ink);
-        Cv2.Subtract(ink, lineCut, ink);
+        Cv2.Subtract(ink, verticalLines, ink);
         int left = Math.Clamp(Math.Min(region.Left, cellWords.Min(w => w.BoundingBox.Left)), 0, image.Width - 1);
         int right = Math.Clamp(Math.Max(region.Right, cellWords.Max(w => w.BoundingBox.Right)), left + 1, image.Width);
         int[] gapSupport = new int[image.Width];
@@ -92,25 +92,24 @@ public static class OcrTableStructureRefiner
         {
             int rowTop = Math.Clamp(row.Min(w => w.BoundingBox.Top), 0, image.Height - 1);
             int rowBottom = Math.Clamp(row.Max(w => w.BoundingBox.Bottom), rowTop + 1, image.Height);
-            bool[] empty = new bool[image.Width];
+            bool[] inked = new bool[image.Width];
             for (int x = left; x < right; x++)
             {
                 int count = 0;
                 for (int y = rowTop; y < rowBottom; y++) if (ink.At<byte>(y, x) != 0) count++;
                 // A column counts as inked when at least 8% of the row height, and never fewer
-                // than 2 pixels, is set; despite the array name, true here means ink, so gaps are
-                // runs of false.
-                empty[x] = count >= Math.Max(2, (rowBottom - rowTop) * 0.08);
+                // than 2 pixels, is set; gaps are runs of false.
+                inked[x] = count >= Math.Max(2, (rowBottom - rowTop) * 0.08);
             }
             // 行首/行尾不是文字间隔，先裁掉只统计内部间隔。
-            int firstInk = Array.FindIndex(empty, value => value), lastInk = Array.FindLastIndex(empty, value => value);
+            int firstInk = Array.FindIndex(inked, value => value), lastInk = Array.FindLastIndex(inked, value => value);
             // Only runs strictly between the first and last inked column are scanned; a row with
             // no ink gives -1 for both and adds no support.
             for (int x = Math.Max(left, firstInk); x < lastInk; x++)
             {
-                if (empty[x]) continue;
+                if (inked[x]) continue;
                 int start = x;
-                while (x < lastInk && !empty[x]) x++;
+                while (x < lastInk && !inked[x]) x++;
                 if (x - start >= minGap) for (int i = start; i < x; i++) gapSupport[i]++;
             }
         }

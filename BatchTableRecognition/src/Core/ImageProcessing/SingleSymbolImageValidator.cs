@@ -225,10 +225,10 @@ internal static class SingleSymbolImageValidator
         var glyphs = new List<(int Label, Rect Box, int Area)>();
         for (int label = 1; label < n; label++)
         {
-            int area = stats.At<int>(label, 4);
+            int area = stats.At<int>(label, (int)ConnectedComponentsTypes.Area);
             if (area >= 3)
             {
-                var box = new Rect(stats.At<int>(label, 0), stats.At<int>(label, 1), stats.At<int>(label, 2), stats.At<int>(label, 3));
+                var box = new Rect(stats.At<int>(label, (int)ConnectedComponentsTypes.Left), stats.At<int>(label, (int)ConnectedComponentsTypes.Top), stats.At<int>(label, (int)ConnectedComponentsTypes.Width), stats.At<int>(label, (int)ConnectedComponentsTypes.Height));
                 // A component spanning 80% of the probe in either direction is treated as a ruling
                 // line or frame, so the whole cell is rejected rather than measured.
                 if (box.Width >= probe.Width * .8 || box.Height >= probe.Height * .8) return null;

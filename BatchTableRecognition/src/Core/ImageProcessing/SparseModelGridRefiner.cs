@@ -125,30 +125,30 @@ internal static class SparseModelGridRefiner
             using var centroids = new Mat();
             int count = Cv2.ConnectedComponentsWithStats(zone, components, stats, centroids);
             for (int component = 1; component < count; component++)
-                if (stats.At<int>(component, 3) >= Math.Max(3, textHeight * 0.25) && stats.At<int>(component, 4) >= Math.Max(4, textHeight * 0.4)) return null;
+                if (stats.At<int>(component, (int)ConnectedComponentsTypes.Height) >= Math.Max(3, textHeight * 0.25) && stats.At<int>(component, (int)ConnectedComponentsTypes.Area) >= Math.Max(4, textHeight * 0.4)) return null;
             // 两个 ROW 命中同一合并带时，再在内部白带中恢复真实分界，不能只在整带中间猜边界。
-            var blank = new List<(int Start, int End)>();
+            var inkBands = new List<(int Start, int End)>();
             int minGap = Math.Max(1, (int)Math.Floor(textHeight * 0.08));
             for (int y = zoneTop + 2; y < zoneBottom - 1; y++)
             {
                 using var row = new Mat(binary, new Rect(left, y, right - left, 1));
-                // Ink rows, not blank rows, are collected here: a row with at least 0.2% of the
-                // width inked (minimum 2px) joins the current run when within minGap of it.
+                // A row with at least 0.2% of the width inked (minimum 2px) joins the current run
+                // when within minGap of it.
                 if (Cv2.CountNonZero(row) < Math.Max(2, (right - left) * 0.002)) continue;
-                if (blank.Count > 0 && y - blank[^1].End <= minGap) blank[^1] = (blank[^1].Start, y + 1);
-                else blank.Add((y, y + 1));
+                if (inkBands.Count > 0 && y - inkBands[^1].End <= minGap) inkBands[^1] = (inkBands[^1].Start, y + 1);
+                else inkBands.Add((y, y + 1));
             }
-            blank = blank.Where(b => b.End - b.Start >= textHeight * 0.3).ToList();
+            inkBands = inkBands.Where(b => b.End - b.Start >= textHeight * 0.3).ToList();
             // There must be exactly one qualifying ink band per model row in the zone; each band
             // must lie within half a text height of its row, and boundaries go midway between
             // adjacent bands.
-            if (blank.Count != rowsInZone.Length) return null;
-            for (int blankIndex = 0; blankIndex < blank.Count; blankIndex++)
+            if (inkBands.Count != rowsInZone.Length) return null;
+            for (int bandIndex = 0; bandIndex < inkBands.Count; bandIndex++)
             {
-                var r = rowsInZone[blankIndex];
-                double center = (blank[blankIndex].Start + blank[blankIndex].End) / 2.0;
+                var r = rowsInZone[bandIndex];
+                double center = (inkBands[bandIndex].Start + inkBands[bandIndex].End) / 2.0;
                 if (center < r.Min(c => c.BoundingBox.Top) - textHeight * .5 || center > r.Max(c => c.BoundingBox.Bottom) + textHeight * .5) return null;
-                if (blankIndex > 0) rowBoundaries[r.Key] = (blank[blankIndex - 1].End + blank[blankIndex].Start) / 2;
+                if (bandIndex > 0) rowBoundaries[r.Key] = (inkBands[bandIndex - 1].End + inkBands[bandIndex].Start) / 2;
             }
         }
         // Every boundary must be set and strictly increasing, otherwise cell heights would be zero

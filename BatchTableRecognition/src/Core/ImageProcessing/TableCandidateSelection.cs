@@ -77,10 +77,10 @@ internal static class TableCandidateSelection
         OpenCvSharp.Mat image, ComplexTableGrid model, ComplexTableGrid ruled)
     {
         static OpenCvSharp.Rect Bounds(ComplexTableGrid grid) => new(
-            grid.Cells.Min(m=>m.BoundingBox.Left),
-            grid.Cells.Min(o=>o.BoundingBox.Top),
-            grid.Cells.Max(r=>r.BoundingBox.Right)-grid.Cells.Min(t=>t.BoundingBox.Left),
-            grid.Cells.Max(x=>x.BoundingBox.Bottom)-grid.Cells.Min(@as=>@as.BoundingBox.Top));
+            grid.Cells.Min(c=>c.BoundingBox.Left),
+            grid.Cells.Min(c=>c.BoundingBox.Top),
+            grid.Cells.Max(c=>c.BoundingBox.Right)-grid.Cells.Min(c=>c.BoundingBox.Left),
+            grid.Cells.Max(c=>c.BoundingBox.Bottom)-grid.Cells.Min(c=>c.BoundingBox.Top));
         // The ruled grid must be confident, free of other warnings, overlap-free
         // and of the same size as the model grid before it is compared at all.
         if (model.Cells.Count == 0 || ruled.Cells.Count < 12 || ruled.StructureWarnings.Any(w=>w is not "各行列数差异较大") ||

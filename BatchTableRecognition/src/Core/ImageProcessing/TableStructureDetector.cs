@@ -52,8 +52,8 @@ public class TableStructureDetector
         string detectionMethod = lightLinesOnDarkBackground
             ? "opencv-lines-light-on-dark"
             : "opencv-lines-dark-on-light";
-        foreach (ComplexTableGrid model in grids)
-            TableStructureQualityEvaluator.Apply(model, src.Size(), detectionMethod);
+        foreach (ComplexTableGrid grid in grids)
+            TableStructureQualityEvaluator.Apply(grid, src.Size(), detectionMethod);
 
         // Thin-line restoration is retried only when the first pass gives exactly one confident
         // grid (no review flag, confidence at least 0.85). The candidate replaces it only if it
@@ -63,14 +63,14 @@ public class TableStructureDetector
             && !grids[0].RequiresStructureReview
             && grids[0].StructureConfidence >= 0.85)
         {
-            var thinerGrids = DetectGrids(gray, lightLinesOnDarkBackground, repairLineGaps, restoreThinLines: true);
-            if (thinerGrids.Count == 1)
+            var thinLineGrids = DetectGrids(gray, lightLinesOnDarkBackground, repairLineGaps, restoreThinLines: true);
+            if (thinLineGrids.Count == 1)
             {
-                ComplexTableGrid candidate = thinerGrids[0];
+                ComplexTableGrid candidate = thinLineGrids[0];
                 TableStructureQualityEvaluator.Apply(candidate, src.Size(), detectionMethod);
                 if (!candidate.RequiresStructureReview
                     && IsCellSubdivision(grids[0], candidate))
-                    return thinerGrids;
+                    return thinLineGrids;
             }
         }
 
@@ -310,10 +310,10 @@ public class TableStructureDetector
                 Cv2.ConnectedComponentsWithStats(work, labels, stats, centroids, PixelConnectivity.Connectivity8);
                 for (int label = 1; label < stats.Rows; label++)
                 {
-                    int x = stats.Get<int>(label, 0);
-                    int y = stats.Get<int>(label, 1);
-                    int width = stats.Get<int>(label, 2);
-                    int height = stats.Get<int>(label, 3);
+                    int x = stats.Get<int>(label, (int)ConnectedComponentsTypes.Left);
+                    int y = stats.Get<int>(label, (int)ConnectedComponentsTypes.Top);
+                    int width = stats.Get<int>(label, (int)ConnectedComponentsTypes.Width);
+                    int height = stats.Get<int>(label, (int)ConnectedComponentsTypes.Height);
                     int length = isHorizontal ? width : height;
                     int thickness = isHorizontal ? height : width;
                     // A restored segment must be at least minimumLength long. Its thickness must
@@ -409,19 +409,19 @@ public class TableStructureDetector
         var rects = new List<Rect>();
         for (int label = 1; label < stats.Rows; label++)
         {
-            int width = stats.Get<int>(label, 2);
-            int height = stats.Get<int>(label, 3);
+            int width = stats.Get<int>(label, (int)ConnectedComponentsTypes.Width);
+            int height = stats.Get<int>(label, (int)ConnectedComponentsTypes.Height);
             // An enclosure must be at least 60x30. It must also be hollow: a fill ratio over 45%
             // means a solid blob, not a frame of lines.
             if (width < 60 || height < 30)
                 continue;
-            int area = stats.Get<int>(label, 4);
+            int area = stats.Get<int>(label, (int)ConnectedComponentsTypes.Area);
             if (area / (double)(width * height) > 0.45)
                 continue;
 
             rects.Add(new Rect(
-                stats.Get<int>(label, 0),
-                stats.Get<int>(label, 1),
+                stats.Get<int>(label, (int)ConnectedComponentsTypes.Left),
+                stats.Get<int>(label, (int)ConnectedComponentsTypes.Top),
                 width,
                 height));
         }

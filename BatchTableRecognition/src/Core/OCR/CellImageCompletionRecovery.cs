@@ -17,7 +17,7 @@ internal static partial class CellImageCompletionRecovery
     private const int SlotHeight = 288;
     private const int PageWidth = 3840;
 
-    internal static (Rect Circle, Rect Suffix)? FindCircleGlyph(Mat image, Rect region)
+    internal static (Rect Circle, Rect Glyph)? FindCircleGlyph(Mat image, Rect region)
     {
         using var crop = new Mat(image, region);
         using var gray = new Mat();
@@ -464,16 +464,16 @@ internal static partial class CellImageCompletionRecovery
         // is read without the ring.
         if (view == 1 && candidate.Circle && FindCircleGlyph(image, cell) is { } transplanted)
         {
-            using var suffixArea = new Mat(grayRegion, new Rect(
-                transplanted.Suffix.X - cell.X, transplanted.Suffix.Y - cell.Y,
-                transplanted.Suffix.Width, transplanted.Suffix.Height)).Clone();
+            using var glyphArea = new Mat(grayRegion, new Rect(
+                transplanted.Glyph.X - cell.X, transplanted.Glyph.Y - cell.Y,
+                transplanted.Glyph.Width, transplanted.Glyph.Height)).Clone();
             Cv2.Rectangle(grayRegion, new Rect(
                 transplanted.Circle.X - cell.X, transplanted.Circle.Y - cell.Y,
                 transplanted.Circle.Width, transplanted.Circle.Height), Scalar.White, -1);
             using var preservedDestination = new Mat(grayRegion, new Rect(
-                transplanted.Suffix.X - cell.X, transplanted.Suffix.Y - cell.Y,
-                transplanted.Suffix.Width, transplanted.Suffix.Height));
-            suffixArea.CopyTo(preservedDestination);
+                transplanted.Glyph.X - cell.X, transplanted.Glyph.Y - cell.Y,
+                transplanted.Glyph.Width, transplanted.Glyph.Height));
+            glyphArea.CopyTo(preservedDestination);
         }
         if (view == 1) Cv2.Threshold(grayRegion, grayRegion, 0, 255, ThresholdTypes.Otsu);
         return grayRegion;
@@ -529,7 +529,7 @@ internal static partial class CellImageCompletionRecovery
     {
         if (FindCircleGlyph(image, source) is not { } glyphGeometry) return null;
         var circle = glyphGeometry.Circle;
-        var paint = glyphGeometry.Suffix;
+        var innerGlyph = glyphGeometry.Glyph;
         var gapStart = Math.Min(source.Right, circle.Right + 1);
         var suffixCount = 0;
         if (gapStart < source.Right)
@@ -557,18 +557,18 @@ internal static partial class CellImageCompletionRecovery
             foreach (var glyph in glyphs)
             {
                 var isDash = allowsDash && glyph.Width >= glyph.Height * 2 &&
-                             glyph.Height <= paint.Height * 0.3 && glyph.Width >= paint.Height * 0.15;
+                             glyph.Height <= innerGlyph.Height * 0.3 && glyph.Width >= innerGlyph.Height * 0.15;
                 // Non-dash glyphs must be at least 60% of the inner digit height and not wider
                 // than 1.2 times their height; anything else means the gap holds ink that is not a
                 // plain digit.
-                if (!isDash && (glyph.Height < paint.Height * 0.6 || glyph.Width > glyph.Height * 1.2)) return null;
+                if (!isDash && (glyph.Height < innerGlyph.Height * 0.6 || glyph.Width > glyph.Height * 1.2)) return null;
                 if (allowsDash && glyph.Left >= previousRight)
                 {
-                    var rowIndex = left[digits.Length..];
+                    var expectedSuffix = left[digits.Length..];
                     // Each separate glyph to the right of the circle must line up with the
                     // expected suffix character: a dash shape only where the text has '-', a
                     // digit-shaped glyph elsewhere.
-                    if (suffixCount >= rowIndex.Length || rowIndex[suffixCount] == '-' != isDash) return null;
+                    if (suffixCount >= expectedSuffix.Length || expectedSuffix[suffixCount] == '-' != isDash) return null;
                 }
                 // Glyphs that overlap horizontally with the previous one count as one character,
                 // so broken strokes do not inflate the suffix count.
@@ -598,11 +598,11 @@ internal static partial class CellImageCompletionRecovery
             var suffix = Normalize(p.WithSuffix);
             if (!int.TryParse(plain, out var value) || value is < 1 or > 20 ||
                 !Regex.IsMatch(suffix, @"^\d{0,4}(?:-\d{1,4})?$")) return null;
-            var whole2 = plain + suffix;
-            var rebuilt = RebuildCircleFromNumeric(image, source, whole2, plain, value);
+            var numericCode = plain + suffix;
+            var rebuilt = RebuildCircleFromNumeric(image, source, numericCode, plain, value);
             // Every whole reading must match the rebuilt code either as digits or as the circled
             // form; a single dissenting view discards the result.
-            if (rebuilt is null || whole.Any(v => Normalize(v.Text) != whole2 && Normalize(v.Text) != rebuilt)) return null;
+            if (rebuilt is null || whole.Any(v => Normalize(v.Text) != numericCode && Normalize(v.Text) != rebuilt)) return null;
             // When whole readings and parts disagree about the code, nothing is applied.
             if (resolved is not null && resolved != rebuilt) return null;
             resolved = rebuilt;
@@ -617,7 +617,7 @@ internal static partial class CellImageCompletionRecovery
     {
         // Callers reach this only for circle candidates, where FindCircleGlyph is expected to
         // succeed.
-        var paint = FindCircleGlyph(image, source)!.Value.Suffix;
+        var innerGlyph = FindCircleGlyph(image, source)!.Value.Glyph;
         var suffix = (Rect?)null;
         var gap = Math.Min(source.Right, FindCircleGlyph(image, source)!.Value.Circle.Right + 1);
         if (gap < source.Right)
@@ -637,22 +637,22 @@ internal static partial class CellImageCompletionRecovery
             }
         }
         hasSuffix = suffix is not null;
-        var gap2 = Math.Max(paint.Height, suffix?.Height ?? 0);
-        var height = 16 + paint.Height + (hasSuffix ? gap2 + suffix!.Value.Height : 0);
-        var width = 16 + Math.Max(paint.Width, suffix?.Width ?? 0);
+        var gapHeight = Math.Max(innerGlyph.Height, suffix?.Height ?? 0);
+        var height = 16 + innerGlyph.Height + (hasSuffix ? gapHeight + suffix!.Value.Height : 0);
+        var width = 16 + Math.Max(innerGlyph.Width, suffix?.Width ?? 0);
         using var canvas = new Mat(height, width, image.Type(), Scalar.White);
-        using (var dividedPaint = new Mat(image, paint))
-        using (var destination = new Mat(canvas, new Rect(8, 8, paint.Width, paint.Height))) dividedPaint.CopyTo(destination);
+        using (var dividedPaint = new Mat(image, innerGlyph))
+        using (var destination = new Mat(canvas, new Rect(8, 8, innerGlyph.Width, innerGlyph.Height))) dividedPaint.CopyTo(destination);
         if (suffix is { } suffixRectangle)
         {
             using var area = new Mat(image, suffixRectangle);
-            using var destination = new Mat(canvas, new Rect(8, 8 + paint.Height + gap2, suffixRectangle.Width, suffixRectangle.Height));
+            using var destination = new Mat(canvas, new Rect(8, 8 + innerGlyph.Height + gapHeight, suffixRectangle.Width, suffixRectangle.Height));
             area.CopyTo(destination);
         }
         // Split is the fraction of canvas height at the middle of the blank gap between number and
-        // suffix; e.g. paint height 30, suffix 28, gap2 30, height 16+30+30+28=104, split
+        // suffix; e.g. inner glyph height 30, suffix 28, gapHeight 30, height 16+30+30+28=104, split
         // (8+30+15)/104 ≈ 0.51.
-        split = hasSuffix ? (8 + paint.Height + gap2 / 2.0) / height : 1.0;
+        split = hasSuffix ? (8 + innerGlyph.Height + gapHeight / 2.0) / height : 1.0;
         var prepared = new Mat();
         if (canvas.Channels() == 1) canvas.CopyTo(prepared); else Cv2.CvtColor(canvas, prepared, ColorConversionCodes.BGR2GRAY);
         return prepared;

@@ -62,7 +62,7 @@ internal static class CircledCodeRecovery
         using var comparison = new Mat(candidates.Count * 320, 960,
             MatType.CV_8UC3, Scalar.White);
         var boxes = new List<Rect>();
-        var expanded = new Dictionary<int, (Rect Slot, Rect Content, double Size, bool Filled)>();
+        var expanded = new Dictionary<int, (Rect Slot, Rect Content, double Split, bool HasSuffix)>();
         for (var i = 0; i < candidates.Count; i++)
         {
             using var source = new Mat(image, candidates[i].Source);
@@ -84,7 +84,7 @@ internal static class CircledCodeRecovery
             if (CellImageCompletionRecovery.FindCircleGlyph(image, candidates[i].Source) is { } circle)
             {
                 using var restored = CellImageCompletionRecovery.PrepareCircleParts(
-                    image, candidates[i].Source, out var restoredSize, out var restoredFilled);
+                    image, candidates[i].Source, out var split, out var hasSuffix);
                 using var circleGlyph = new Mat();
                 // The restored glyph is fitted into 240px and never enlarged past 2x, so a 60px
                 // glyph becomes 120px and a 300px one 240px.
@@ -93,7 +93,7 @@ internal static class CircledCodeRecovery
                 var circleSlot = new Rect(660, i * 320 + 20, 280, 280);
                 var circlePlace = new Rect(circleSlot.X + 20, circleSlot.Y + 20,
                     circleGlyph.Width, circleGlyph.Height);
-                expanded[i] = (circleSlot, circlePlace, restoredSize, restoredFilled);
+                expanded[i] = (circleSlot, circlePlace, split, hasSuffix);
                 using var destination = new Mat(comparison, circlePlace);
                 Cv2.CvtColor(circleGlyph, destination, ColorConversionCodes.GRAY2BGR);
             }
@@ -122,13 +122,13 @@ internal static class CircledCodeRecovery
                         pair.Add(col[0]);
                 }
                 if (pair.Count == 0) continue;
-                (string Number, string Symbol, double Size)? parts = null;
+                (string Plain, string WithSuffix, double Confidence)? parts = null;
                 if (expanded.TryGetValue(i, out var glyph))
                     parts = CellImageCompletionRecovery.ReadCircleParts(
                         words.Where(w => glyph.Slot.Contains(new Point(
                             w.BoundingBox.X + w.BoundingBox.Width / 2,
                             w.BoundingBox.Y + w.BoundingBox.Height / 2))).ToArray(),
-                        glyph.Content, glyph.Size, glyph.Filled);
+                        glyph.Content, glyph.Split, glyph.HasSuffix);
                 if (CellImageCompletionRecovery.ResolveCircleVotes(image, candidates[i].Source,
                         pair.Select(v => (v.Text.Trim(), v.Confidence)).ToArray(), parts) is not { } resolved)
                     continue;
@@ -189,9 +189,8 @@ internal static class CircledCodeRecovery
         // 墨の外接範囲が一行分の大きさに収まるかを確かめる。
         if (bottom - top is < 12 or > 100 || right - left > 150 || right - left > (bottom - top) * 3)
             return null;
-        // 12.566… is 4π, so 4π·area/perimeter² is circularity: 1 for a perfect disc, lower for
-        // ragged shapes; the blob must reach 0.7.
-        var tieredRadius = 12.566370614359172d;
+        // 4π·area/perimeter² is circularity: 1 for a perfect disc, lower for ragged shapes; the
+        // blob must reach 0.7.
         if (!blobs.Any(c =>
             {
                 var blob = Cv2.BoundingRect(c);
@@ -202,7 +201,7 @@ internal static class CircledCodeRecovery
                 return blob.Left - left < 5 && blob.Height >= 12 &&
                     blob.Width >= blob.Height * .75 && blob.Width <= blob.Height * 1.25 &&
                     inkArea >= blob.Width * blob.Height * .6 && perimeter > 0 &&
-                    tieredRadius * inkArea / (perimeter * perimeter) >= .7;
+                    4 * Math.PI * inkArea / (perimeter * perimeter) >= .7;
             })) return null;
         // A 4px margin is added around the ink and then clipped back to the inset area.
         return new Rect(area.X + left - 4, area.Y + top - 4,

@@ -150,8 +150,8 @@ internal static class FreePoolEmptyNumberRecovery
         {
             // Components under 4 pixels are treated as noise, so stray specks do not stop a lone
             // mark from being accepted.
-            if (stats.At<int>(i, 4) < 4) continue;
-            var r = new Rect(stats.At<int>(i, 0), stats.At<int>(i, 1), stats.At<int>(i, 2), stats.At<int>(i, 3));
+            if (stats.At<int>(i, (int)ConnectedComponentsTypes.Area) < 4) continue;
+            var r = new Rect(stats.At<int>(i, (int)ConnectedComponentsTypes.Left), stats.At<int>(i, (int)ConnectedComponentsTypes.Top), stats.At<int>(i, (int)ConnectedComponentsTypes.Width), stats.At<int>(i, (int)ConnectedComponentsTypes.Height));
             items.Add(r);
         }
         // The cell must hold exactly one mark; zero or several marks mean it is not a lone digit,

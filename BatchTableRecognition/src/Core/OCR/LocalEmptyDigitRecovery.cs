@@ -58,12 +58,12 @@ internal static class LocalEmptyDigitRecovery
             var count = Cv2.ConnectedComponentsWithStats(binary, labels, stats, centroids);
             // Label 0 is the background; components under 3 pixels of area are treated as specks.
             var components = Enumerable.Range(1, count - 1)
-                .Where(i => stats.At<int>(i, 4) >= 3).ToArray();
+                .Where(i => stats.At<int>(i, (int)ConnectedComponentsTypes.Area) >= 3).ToArray();
             // Exactly one component must remain, so only lone glyphs are read.
             if (components.Length != 1) continue;
             int c0 = components[0];
-            var digit = new Rect(stats.At<int>(c0, 0), stats.At<int>(c0, 1),
-                stats.At<int>(c0, 2), stats.At<int>(c0, 3));
+            var digit = new Rect(stats.At<int>(c0, (int)ConnectedComponentsTypes.Left), stats.At<int>(c0, (int)ConnectedComponentsTypes.Top),
+                stats.At<int>(c0, (int)ConnectedComponentsTypes.Width), stats.At<int>(c0, (int)ConnectedComponentsTypes.Height));
             // The glyph must look like a digit and stay well within the cell, with its centre no
             // more than 35% of the width from the middle.
             if (digit.Height < 7 || digit.Height > 80 || digit.Width < 2

@@ -175,16 +175,16 @@ internal static class MixedWidthCrossColumnRecovery
     private static Mat Render(Mat image, Rect ink)
     {
         using var source = new Mat(image, ink);
-        using var bgr = new Mat();
-        if (source.Channels() == 1) source.CopyTo(bgr);
-        else Cv2.CvtColor(source, bgr, ColorConversionCodes.BGR2GRAY);
-        using var box = new Mat();
+        using var gray = new Mat();
+        if (source.Channels() == 1) source.CopyTo(gray);
+        else Cv2.CvtColor(source, gray, ColorConversionCodes.BGR2GRAY);
+        using var resized = new Mat();
         // Both axes are scaled by the same factor so the line height becomes 48 pixels; e.g. a
         // 24-pixel line is doubled.
-        Cv2.Resize(bgr, box, new Size(), 48.0 / ink.Height, 48.0 / ink.Height,
+        Cv2.Resize(gray, resized, new Size(), 48.0 / ink.Height, 48.0 / ink.Height,
             InterpolationFlags.Cubic);
         var result = new Mat();
-        Cv2.CvtColor(box, result, ColorConversionCodes.GRAY2BGR);
+        Cv2.CvtColor(resized, result, ColorConversionCodes.GRAY2BGR);
         return result;
     }
 

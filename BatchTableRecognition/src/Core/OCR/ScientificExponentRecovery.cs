@@ -87,12 +87,12 @@ internal static class ScientificExponentRecovery
         // A text that already carries an explicit sign needs no recovery.
         if (!match.Success || match.Groups["sign"].Length != 0) return false;
         OcrWord[] ordered=[.. cell.Words.OrderBy(w=>w.BoundingBox.Left)];
-        Rect power=ordered[0].BoundingBox,sup=ordered[^1].BoundingBox;
+        Rect baseBox=ordered[0].BoundingBox,exponentBox=ordered[^1].BoundingBox;
         // The last word must be the power alone, drawn smaller and higher than the first word, so
         // the OCR text likely dropped a raised sign.
-        return Normalize(ordered[^1].Text)==match.Groups["power"].Value&&power.Height>=10&&sup.Left>=power.Right&&
-            sup.Height>=power.Height*.30&&sup.Height<=power.Height*.85&&sup.Top<power.Top&&
-            sup.Bottom<=power.Bottom-power.Height*.18;
+        return Normalize(ordered[^1].Text)==match.Groups["power"].Value&&baseBox.Height>=10&&exponentBox.Left>=baseBox.Right&&
+            exponentBox.Height>=baseBox.Height*.30&&exponentBox.Height<=baseBox.Height*.85&&exponentBox.Top<baseBox.Top&&
+            exponentBox.Bottom<=baseBox.Bottom-baseBox.Height*.18;
     }
     private static (string Text,double Confidence)? ReadVote(List<OcrWord> words,Rect paint)
     {
@@ -122,19 +122,19 @@ internal static class ScientificExponentRecovery
         // ruling lines out of the crop.
         Rect crop=new Rect(left-6,top-6,right-left+12,bottom-top+12) & cellInterior;
         if (crop.Width<20||crop.Height<10||crop.Width>700||crop.Height>160) return null;
-        using Mat gray=new(image,crop);
-        using Mat source=new();
-        if(gray.Channels()==1)gray.CopyTo(source);else Cv2.CvtColor(gray,source,ColorConversionCodes.BGR2GRAY);
+        using Mat region=new(image,crop);
+        using Mat gray=new();
+        if(region.Channels()==1)region.CopyTo(gray);else Cv2.CvtColor(region,gray,ColorConversionCodes.BGR2GRAY);
         using Mat bin=new();
         // Inverted Otsu makes ink white so connected components count glyphs, not background.
-        Cv2.Threshold(source,bin,0,255,ThresholdTypes.Otsu|ThresholdTypes.BinaryInv);
+        Cv2.Threshold(gray,bin,0,255,ThresholdTypes.Otsu|ThresholdTypes.BinaryInv);
         using Mat labels=new(),stats=new(),centroids=new();
         int n=Cv2.ConnectedComponentsWithStats(bin,labels,stats,centroids,PixelConnectivity.Connectivity8);
         List<Rect> inks=[];
         for (int i=1;i<n;i++)
-            if(stats.At<int>(i,4)>=2)
+            if(stats.At<int>(i,(int)ConnectedComponentsTypes.Area)>=2)
             {
-                Rect b=new(stats.At<int>(i,0),stats.At<int>(i,1),stats.At<int>(i,2),stats.At<int>(i,3));
+                Rect b=new(stats.At<int>(i,(int)ConnectedComponentsTypes.Left),stats.At<int>(i,(int)ConnectedComponentsTypes.Top),stats.At<int>(i,(int)ConnectedComponentsTypes.Width),stats.At<int>(i,(int)ConnectedComponentsTypes.Height));
                 // A component touching the crop edge means a glyph was cut off by the crop, so the
                 // measurement is abandoned rather than trusting partial ink.
                 if(b.Left==0||b.Top==0||b.Right==crop.Width||b.Bottom==crop.Height)return null;

@@ -34,11 +34,11 @@ public static class AccuracyCoordinator
         // True only while the grid still holds the same cell object at this index, with the same
         // accuracy revision and the same row, column and spans as at the start. Every write-back
         // is gated on it, so edits made during the awaits are never overwritten.
-        bool Changed(int i) => grid.Cells.Count == cells.Length && ReferenceEquals(grid.Cells[i], cells[i]) &&
+        bool Unchanged(int i) => grid.Cells.Count == cells.Length && ReferenceEquals(grid.Cells[i], cells[i]) &&
             cells[i].AccuracyRevision == revisions[i] && (cells[i].RowIndex, cells[i].ColumnIndex, cells[i].RowSpan, cells[i].ColumnSpan) == topology[i];
-        // Cells that no longer pass Changed keep their starting snapshot, so the report compares
+        // Cells that no longer pass Unchanged keep their starting snapshot, so the report compares
         // only text this run could have produced.
-        AccuracyCellSnapshot[] CurrentAfter() => cells.Select((c, i) => Changed(i) ? Snapshot(c, i) : before[i]).ToArray();
+        AccuracyCellSnapshot[] CurrentAfter() => cells.Select((c, i) => Unchanged(i) ? Snapshot(c, i) : before[i]).ToArray();
         // Notices are de-duplicated here because the same engine and reason can be added once per
         // sheet or once per key.
         AccuracyRunReport Report(string state) => AccuracyMetrics.Compare(before, CurrentAfter(), processed.Count, timer.Elapsed, usage, evidence, state) with
@@ -56,7 +56,7 @@ public static class AccuracyCoordinator
         }
         // A cell the user has marked as reviewed is never given a new candidate, even if it was
         // eligible when the run started.
-        bool Eligible(int index) => Changed(index) && !cells[index].IsReviewed;
+        bool Eligible(int index) => Unchanged(index) && !cells[index].IsReviewed;
         bool EligibleId(string id) => Eligible(int.Parse(id, System.Globalization.CultureInfo.InvariantCulture));
         AccuracyCrop[] targets;
         bool crossRequested;
@@ -183,7 +183,7 @@ public static class AccuracyCoordinator
                             continue;
                         }
 
-                        var confidence = selectedWords.All(ValidConfidence);
+                        var hasConfidence = selectedWords.All(ValidConfidence);
                         // Exact match means agreement. A match under
                         // AccuracyTextComparison.Equivalent counts only as formatting evidence.
                         // Any other difference is flagged for review.
@@ -191,7 +191,7 @@ public static class AccuracyCoordinator
                         // The minimum confidence is recorded only when every word has a finite
                         // confidence in 0..1. Otherwise it is null and the confidence flag is
                         // false.
-                        var result = new AccuracyCandidate(slot.CellId, before[id].Text, text, relation, confidence, confidence ? selectedWords.Min(w => w.Confidence) : null, selected.Key)
+                        var result = new AccuracyCandidate(slot.CellId, before[id].Text, text, relation, hasConfidence, hasConfidence ? selectedWords.Min(w => w.Confidence) : null, selected.Key)
                         {
                             FormattedText = CellTextFormatting.Format(text, textMode, selectedWords, !grid.RequiresStructureReview)
                         };
@@ -389,9 +389,9 @@ public static class AccuracyCoordinator
                         continue;
                     }
 
-                    var confidence = words.All(ValidConfidence);
+                    var hasConfidence = words.All(ValidConfidence);
                     var relation = text == before[id].Text ? "same-engine-agreement" : AccuracyTextComparison.Equivalent(text, before[id].Text) ? "format-only-evidence" : "needs-human-review";
-                    var result = new AccuracyCandidate(target.CellId, before[id].Text, text, relation, confidence, confidence ? words.Min(w => w.Confidence) : null, engine.Key)
+                    var result = new AccuracyCandidate(target.CellId, before[id].Text, text, relation, hasConfidence, hasConfidence ? words.Min(w => w.Confidence) : null, engine.Key)
                     {
                         FormattedText = CellTextFormatting.Format(text, textMode, words, !grid.RequiresStructureReview)
                     };
@@ -471,7 +471,7 @@ public static class AccuracyCoordinator
 
         // Any cell replaced, re-ordered, re-spanned or revised during the run makes a complete
         // result partial.
-        if (Enumerable.Range(0, cells.Length).Any(i => !Changed(i)))
+        if (Enumerable.Range(0, cells.Length).Any(i => !Unchanged(i)))
         {
             notices.Add(new AccuracyResourceNotice(engine.Key, "source-changed"));
             if (status == "complete") status = "partial";

@@ -62,8 +62,8 @@ public static class AccuracyTargetSelector
         int count = Cv2.ConnectedComponentsWithStats(binary, labels, stats, centroids, PixelConnectivity.Connectivity8);
         for (int label = 1; label < count; label++)
         {
-            int x = stats.At<int>(label, 0), y = stats.At<int>(label, 1), w = stats.At<int>(label, 2),
-                h = stats.At<int>(label, 3), area = stats.At<int>(label, 4);
+            int x = stats.At<int>(label, (int)ConnectedComponentsTypes.Left), y = stats.At<int>(label, (int)ConnectedComponentsTypes.Top), w = stats.At<int>(label, (int)ConnectedComponentsTypes.Width),
+                h = stats.At<int>(label, (int)ConnectedComponentsTypes.Height), area = stats.At<int>(label, (int)ConnectedComponentsTypes.Area);
             // A component counts as a boundary rule only when it fills 90% of its box, is at most
             // 3 pixels thick, spans 95% of a side and touches that side within 2 pixels.
             bool filling = area >= w * h * .9;
@@ -86,8 +86,8 @@ public static class AccuracyTargetSelector
         double text = heights.Length == 0 ? 20 : heights[heights.Length / 2];
         for (int label = 1; label < count; label++)
         {
-            int x = stats.At<int>(label, 0), y = stats.At<int>(label, 1), w = stats.At<int>(label, 2),
-                h = stats.At<int>(label, 3), area = stats.At<int>(label, 4);
+            int x = stats.At<int>(label, (int)ConnectedComponentsTypes.Left), y = stats.At<int>(label, (int)ConnectedComponentsTypes.Top), w = stats.At<int>(label, (int)ConnectedComponentsTypes.Width),
+                h = stats.At<int>(label, (int)ConnectedComponentsTypes.Height), area = stats.At<int>(label, (int)ConnectedComponentsTypes.Area);
             // Skips specks and components wider than 80% or taller than 90% of the region, which
             // are mostly grid lines.
             if (w < 2 || h < 5 || area < 8 || w > region.Width * .8 || h > region.Height * .9) continue;

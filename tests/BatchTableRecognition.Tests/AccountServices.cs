@@ -42,7 +42,7 @@ public static class AccountServices
 public sealed class MemoryLoginStorage : ILoginStorageService
 {
     private LoginCache? _cache;
-    public void Save(LoginCache token) => _cache = token;
+    public void Save(LoginCache cache) => _cache = cache;
     public LoginCache? Load() => _cache;
     public void Clear() => _cache = null;
 }

@@ -125,17 +125,17 @@ public class AppDialogService
         // button (0, 2, 4, 6), and odd indexes are fixed 8-pixel gaps.
         for (var i = 0; i < 7; i++)
         {
-            var width = i % 2 == 0 ? new ColumnDefinition() : new ColumnDefinition { Width = new GridLength(8) };
-            pointsGrid.ColumnDefinitions.Add(width);
+            var column = i % 2 == 0 ? new ColumnDefinition() : new ColumnDefinition { Width = new GridLength(8) };
+            pointsGrid.ColumnDefinitions.Add(column);
         }
         // Shared by every purchase button, so choosing a package or plan closes the member center
         // before checkout opens.
-        void ClosePointsDialog() => dialog?.Hide(ContentDialogResult.None);
+        void CloseMemberCenter() => dialog?.Hide(ContentDialogResult.None);
         // Product codes, point counts and price strings are passed as-is. The price string is for
         // display only, and the checkout works from the product code.
-        var p100 = CreatePointPackageButton("points.100", 100, "9.9", ClosePointsDialog);
-        var p500 = CreatePointPackageButton("points.500", 500, "39", ClosePointsDialog, emphasized: true);
-        var p2000 = CreatePointPackageButton("points.2000", 2000, "129", ClosePointsDialog);
+        var p100 = CreatePointPackageButton("points.100", 100, "9.9", CloseMemberCenter);
+        var p500 = CreatePointPackageButton("points.500", 500, "39", CloseMemberCenter, emphasized: true);
+        var p2000 = CreatePointPackageButton("points.2000", 2000, "129", CloseMemberCenter);
         foreach (var packageButton in new[] { p100, p500, p2000 })
         {
             // When the purchase policy returns a message, all three packages are disabled and use
@@ -175,7 +175,7 @@ public class AppDialogService
         System.Windows.Controls.Grid.SetColumn(compareHint, 1);
         plansHeader.Children.Add(compareHint);
         content.Children.Add(plansHeader);
-        content.Children.Add(BuildPlanCards(entitlement.Tier, ClosePointsDialog));
+        content.Children.Add(BuildPlanCards(entitlement.Tier, CloseMemberCenter));
         content.Children.Add(new TextBlock { Margin = new Thickness(2, 20, 0, 10), Text = Localization.LocalizationService.Current["Ui.AppDialogService.ShowMemberCenterAsync.Text13"], FontSize = 16, FontWeight = FontWeights.SemiBold });
         content.Children.Add(new Border { BorderBrush = ResourceBrush("CardStrokeColorDefaultBrush", Brushes.LightGray), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), ClipToBounds = true, Child = BuildPlanComparison(entitlement.Tier) });
         var notice = new System.Windows.Controls.Grid { Margin = new Thickness(2, 14, 2, 0) };
@@ -414,9 +414,8 @@ public class AppDialogService
             grid.ColumnDefinitions.Add(i % 2 == 0 ? new ColumnDefinition() : new ColumnDefinition { Width = new GridLength(10) });
         }
         var freeLimits = TierPlanCatalog.LimitsFor("free");
-        var pLimits = TierPlanCatalog.LimitsFor("standard");
-        // The professional plan limits are read under the "professional" key.
-        var enterpriseLimits = TierPlanCatalog.LimitsFor("professional");
+        var standardLimits = TierPlanCatalog.LimitsFor("standard");
+        var professionalLimits = TierPlanCatalog.LimitsFor("professional");
         var free = CreatePlanCard(
             "free",
             Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanCards.Text01"],
@@ -434,16 +433,16 @@ public class AppDialogService
             ],
             currentTier,
             beforePurchase);
-        var pkg = CreatePlanCard(
+        var standard = CreatePlanCard(
             "standard",
             Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanCards.Text11"],
             "¥99",
             Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanCards.Text12"],
             [
-                Localization.LocalizationService.Current.Format("Ui.AppDialogService.BuildPlanCards.Text03", ("p0", pLimits.Templates)),
-                Localization.LocalizationService.Current.Format("Ui.AppDialogService.BuildPlanCards.Text04", ("p0", pLimits.RegularBatchImages)),
-                Localization.LocalizationService.Current.Format("Ui.AppDialogService.BuildPlanCards.Text05", ("p0", pLimits.TemplateBatchImages)),
-                Localization.LocalizationService.Current.Format("Ui.AppDialogService.BuildPlanCards.Text06", ("p0", pLimits.Parallelism)),
+                Localization.LocalizationService.Current.Format("Ui.AppDialogService.BuildPlanCards.Text03", ("p0", standardLimits.Templates)),
+                Localization.LocalizationService.Current.Format("Ui.AppDialogService.BuildPlanCards.Text04", ("p0", standardLimits.RegularBatchImages)),
+                Localization.LocalizationService.Current.Format("Ui.AppDialogService.BuildPlanCards.Text05", ("p0", standardLimits.TemplateBatchImages)),
+                Localization.LocalizationService.Current.Format("Ui.AppDialogService.BuildPlanCards.Text06", ("p0", standardLimits.Parallelism)),
                 Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanCards.Text13"],
                 Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanCards.Text14"],
                 Localization.LocalizationService.Current.Format("Ui.AppDialogService.BuildPlanCards.Text09", ("p0", TierPlanCatalog.DeviceLimitFor("standard"))),
@@ -457,9 +456,9 @@ public class AppDialogService
             "¥199",
             Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanCards.Text17"],
             [
-                Localization.LocalizationService.Current.Format("Ui.AppDialogService.BuildPlanCards.Text18", ("p0", FormatLimit(enterpriseLimits.Templates, Localization.LocalizationService.Current["Units.Items"]))),
+                Localization.LocalizationService.Current.Format("Ui.AppDialogService.BuildPlanCards.Text18", ("p0", FormatLimit(professionalLimits.Templates, Localization.LocalizationService.Current["Units.Items"]))),
                 Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanCards.Text19"],
-                Localization.LocalizationService.Current.Format("Ui.AppDialogService.BuildPlanCards.Text06", ("p0", enterpriseLimits.Parallelism)),
+                Localization.LocalizationService.Current.Format("Ui.AppDialogService.BuildPlanCards.Text06", ("p0", professionalLimits.Parallelism)),
                 Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanCards.Text13"],
                 Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanCards.Text20"],
                 Localization.LocalizationService.Current.Format("Ui.AppDialogService.BuildPlanCards.Text09", ("p0", TierPlanCatalog.DeviceLimitFor("professional")))
@@ -468,10 +467,10 @@ public class AppDialogService
             beforePurchase,
             recommended: true);
         System.Windows.Controls.Grid.SetColumn(free, 0);
-        System.Windows.Controls.Grid.SetColumn(pkg, 2);
+        System.Windows.Controls.Grid.SetColumn(standard, 2);
         System.Windows.Controls.Grid.SetColumn(pro, 4);
         grid.Children.Add(free);
-        grid.Children.Add(pkg);
+        grid.Children.Add(standard);
         grid.Children.Add(pro);
         return grid;
     }
@@ -794,15 +793,15 @@ public class AppDialogService
     private static System.Windows.Controls.Grid BuildPlanComparison(string? currentTier)
     {
         var free = TierPlanCatalog.LimitsFor("free");
-        var p = TierPlanCatalog.LimitsFor("standard");
-        var enterprise = TierPlanCatalog.LimitsFor("professional");
+        var standard = TierPlanCatalog.LimitsFor("standard");
+        var professional = TierPlanCatalog.LimitsFor("professional");
         var rows = new[]
         {
             (Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text01"], Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text02"], Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text03"], Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text04"]),
-            (Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text05"], FormatLimit(free.Templates, Localization.LocalizationService.Current["Units.Items"]), FormatLimit(p.Templates, Localization.LocalizationService.Current["Units.Items"]), FormatLimit(enterprise.Templates, Localization.LocalizationService.Current["Units.Items"])),
-            (Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text06"], FormatLimit(free.TemplateBatchImages, Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text07"]), FormatLimit(p.TemplateBatchImages, Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text07"]), FormatLimit(enterprise.TemplateBatchImages, Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text07"])),
-            (Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text08"], FormatLimit(free.RegularBatchImages, Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text07"]), FormatLimit(p.RegularBatchImages, Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text07"]), FormatLimit(enterprise.RegularBatchImages, Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text07"])),
-            (Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text09"], free.Parallelism.ToString(), p.Parallelism.ToString(), enterprise.Parallelism.ToString()),
+            (Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text05"], FormatLimit(free.Templates, Localization.LocalizationService.Current["Units.Items"]), FormatLimit(standard.Templates, Localization.LocalizationService.Current["Units.Items"]), FormatLimit(professional.Templates, Localization.LocalizationService.Current["Units.Items"])),
+            (Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text06"], FormatLimit(free.TemplateBatchImages, Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text07"]), FormatLimit(standard.TemplateBatchImages, Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text07"]), FormatLimit(professional.TemplateBatchImages, Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text07"])),
+            (Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text08"], FormatLimit(free.RegularBatchImages, Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text07"]), FormatLimit(standard.RegularBatchImages, Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text07"]), FormatLimit(professional.RegularBatchImages, Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text07"])),
+            (Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text09"], free.Parallelism.ToString(), standard.Parallelism.ToString(), professional.Parallelism.ToString()),
             (Localization.LocalizationService.Current["Ui.AppDialogService.ShowAccountCenterAsync.Text11"], Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text10"], Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text11"], Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text11"]),
             (Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text12"], Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text13"], Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text14"], Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text15"]),
             (Localization.LocalizationService.Current["Ui.AppDialogService.BuildPlanComparison.Text16"], TierPlanCatalog.DeviceLimitFor("free").ToString(), TierPlanCatalog.DeviceLimitFor("standard").ToString(), TierPlanCatalog.DeviceLimitFor("professional").ToString()),
@@ -1277,8 +1276,7 @@ public class AppDialogService
             CloseButtonText = close
         };
 
-        var result = await _dialogService.ShowAsync(dialog, CancellationToken.None);
-        return result;
+        return await _dialogService.ShowAsync(dialog, CancellationToken.None);
     }
 
     /// <summary>
@@ -1537,9 +1535,8 @@ public class AppDialogService
             loginDialog.DataContext = App.Services.GetRequiredService<BatchTableRecognition.ViewModels.LoginDialogViewModel>();
             return await _dialogService.ShowAsync(loginDialog, CancellationToken.None) == ContentDialogResult.Primary;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            _ = ex;
             await Error(Localization.LocalizationService.Current["Community.LoginFailed"]);
             return false;
         }

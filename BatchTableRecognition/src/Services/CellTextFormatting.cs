@@ -140,9 +140,9 @@ public static class CellTextFormatting
             var lineBoxes = ocrLines
                 .Select(line => (Left: line.Min(word => word.BoundingBox.Left), Right: line.Max(word => word.BoundingBox.Right), Top: line.Min(word => word.BoundingBox.Top), Bottom: line.Max(word => word.BoundingBox.Bottom)))
                 .ToArray();
-            var lineHeights = ocrLines.SelectMany(line => line).Select(word => (double)word.BoundingBox.Height).OrderBy(value => value).ToArray();
+            var wordHeights = ocrLines.SelectMany(line => line).Select(word => (double)word.BoundingBox.Height).OrderBy(value => value).ToArray();
             // Median word height is the unit for all thresholds below.
-            var representativeHeight = lineHeights[lineHeights.Length / 2];
+            var representativeHeight = wordHeights[wordHeights.Length / 2];
             // The left edge at the 20th percentile is the base indent, so a few outdented lines do
             // not shift it; with five lines it is the smallest.
             var baseLeft = lineBoxes.Select(box => (double)box.Left).OrderBy(value => value).ElementAt((lineBoxes.Length - 1) / 5);

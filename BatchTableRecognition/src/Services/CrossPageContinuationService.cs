@@ -113,13 +113,13 @@ public sealed class CrossPageContinuationService
         {
             // Throws unless the page has exactly one grid, which eligible pages always have.
             var grid = page.DetectedGrids.Single();
-            var normalizedRowOffset = grid.Cells.Min(cell => cell.RowIndex);
+            var headerRow = grid.Cells.Min(cell => cell.RowIndex);
             // Only a page confirmed as a continuation drops its first row, so the first page of
             // the chain always keeps its header.
             var skipHeader = continuationLookup.TryGetValue(page, out var candidate)
                 && candidate.SkipRepeatedHeader;
             var pageCells = grid.Cells
-                .Where(cell => !skipHeader || cell.RowIndex != normalizedRowOffset)
+                .Where(cell => !skipHeader || cell.RowIndex != headerRow)
                 .ToList();
             // A page whose only row was a dropped header adds nothing and leaves the offset
             // unchanged.

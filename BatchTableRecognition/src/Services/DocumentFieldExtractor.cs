@@ -73,10 +73,10 @@ public static class DocumentFieldExtractor
         var sb = new StringBuilder(sourceText.Length);
         for (var i = 0; i < sourceText.Length; i++)
         {
-            var characterLeft = source.Left + (offsetWeight + widths[i] / 2.0) * unitWidth;
+            var characterCenter = source.Left + (offsetWeight + widths[i] / 2.0) * unitWidth;
             // A character is kept when its estimated centre lies inside the box, so a glyph cut by
             // the edge goes to whichever side holds most of it.
-            if (characterLeft >= box.Left && characterLeft < box.Right) sb.Append(sourceText[i]);
+            if (characterCenter >= box.Left && characterCenter < box.Right) sb.Append(sourceText[i]);
             offsetWeight += widths[i];
         }
 

@@ -170,7 +170,7 @@ public class ExcelExportService
 
                 // Every grid position gets a styled cell first, so merged areas and gaps still
                 // have cells, and later writes can address any position by index.
-                emptyCell.StyleIndex = 4U;
+                emptyCell.StyleIndex = OpenXmlExportWorkbook.WrappedTextStyle;
             }
         }
 
@@ -212,7 +212,7 @@ public class ExcelExportService
                 columnCount - columnIndex);
 
             // Rows are shrunk before columns, so a tall cell gives up height before width. The
-            // loops stop at 1×1, which is always free because line 180 already rejected an
+            // loops stop at 1×1, which is always free because the check above already rejected an
             // occupied origin.
             while (rowSpan > 1
                    && SpanOverlaps(
@@ -260,9 +260,9 @@ public class ExcelExportService
                 normalizedText);
             xmlCell.StyleIndex = PickStyle(
                 cell,
-                6U,
-                5U,
-                4U);
+                OpenXmlExportWorkbook.WrappedEmptyStyle,
+                OpenXmlExportWorkbook.WrappedErrorStyle,
+                OpenXmlExportWorkbook.WrappedTextStyle);
 
             writtenCells.Add(new TableCell
             {
@@ -454,7 +454,7 @@ public class ExcelExportService
         return builder.ToString();
     }
 
-    // OpenXmlExportWorkbook.AppendRow/AppendColumn 不做上限检查，超限会写出 Excel 打不开的文件，故在此预检。
+    // OpenXmlExportElements.AppendRow/AppendTextCell 不做上限检查，超限会写出 Excel 打不开的文件，故在此预检。
     private static void EnsureWorksheetCapacity(int nextRowCount, int columnCount, string sheetName)
     {
         // Columns are checked before rows, so a sheet over both limits reports the column limit.
@@ -502,9 +502,9 @@ public class ExcelExportService
 
         // Batch sheets use styles 1 to 3 as text, error and empty. Whole-table export uses 4 to 6
         // instead.
-        textStyle = 1U;
-        errorStyle = 2U;
-        emptyStyle = 3U;
+        textStyle = OpenXmlExportWorkbook.TextStyle;
+        errorStyle = OpenXmlExportWorkbook.ErrorStyle;
+        emptyStyle = OpenXmlExportWorkbook.EmptyStyle;
 
         _emptyCount = 0;
     }

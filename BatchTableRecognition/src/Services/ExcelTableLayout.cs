@@ -69,14 +69,14 @@ internal sealed record ExcelTableLayout(double[] ColumnWidths, double[] RowHeigh
             var contentWidth = Math.Clamp(
                 Math.Max(Percentile(ordered, 0.85), naturalPeak),
                 MinimumColumnPixels, MaximumContentPixels);
-            var width = sourceWidths[column] > 0 && reference > 0
+            var widthRatio = sourceWidths[column] > 0 && reference > 0
                 ? Math.Clamp(sourceWidths[column] / reference, 0.6, 1.8)
                 : 1.0;
             // A source-width ratio r gives a factor of 0.7+0.3r, which lies between 0.88 and 1.24
             // for r in 0.6..1.8. Taking the max with contentWidth means source width can widen a
             // column but never narrow it below its text.
             textWidths[column] = Math.Clamp(
-                Math.Max(contentWidth, contentWidth * (0.7 + 0.3 * width)),
+                Math.Max(contentWidth, contentWidth * (0.7 + 0.3 * widthRatio)),
                 MinimumColumnPixels,
                 MaximumColumnPixels);
         }

@@ -158,11 +158,11 @@ public sealed class OcrResultCache
         {
             // Expiry here uses the file write time and runs without the lock. Reads still check
             // UpdatedAt.
-            var oldestFile = DateTime.UtcNow - ResultLifetime;
+            var expiryCutoff = DateTime.UtcNow - ResultLifetime;
             foreach (var file in Directory.EnumerateFiles(CachePathProvider.GetCacheDirectory(), "btr_ocr_result_*",
                          SearchOption.TopDirectoryOnly))
             {
-                if (File.GetLastWriteTimeUtc(file) < oldestFile) TryDelete(file);
+                if (File.GetLastWriteTimeUtc(file) < expiryCutoff) TryDelete(file);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }

@@ -48,10 +48,10 @@ internal static class OcrTextLines
             if (previous != null)
             {
                 var gap = word.BoundingBox.Left - previous.BoundingBox.Right;
-                var materialHeight = Math.Min(previous.BoundingBox.Height, word.BoundingBox.Height);
+                var smallerHeight = Math.Min(previous.BoundingBox.Height, word.BoundingBox.Height);
                 // A space is inserted only for a gap wider than 15% of the smaller height, at
                 // least 1 px. For a height of 20, that means a gap of more than 3 px.
-                if (gap > Math.Max(1, materialHeight * .15) && !char.IsWhiteSpace(text[^1]) &&
+                if (gap > Math.Max(1, smallerHeight * .15) && !char.IsWhiteSpace(text[^1]) &&
                     !char.IsWhiteSpace(word.Text[0]))
                 {
                     text.Append(' ');

@@ -92,7 +92,7 @@ internal sealed class OpenXmlExportWorkbook
         CellFormats cellFormats = new(new CellFormat());
         // The outer loop runs unwrapped then wrapped, and the inner loop runs text, error, empty.
         // Appended after the default format, this yields indexes 1-6 matching the style constants.
-        for (uint normal = 0; normal < 2; normal++)
+        for (uint wrapped = 0; wrapped < 2; wrapped++)
         {
             for (uint status = 0; status < 3; status++)
             {
@@ -107,7 +107,7 @@ internal sealed class OpenXmlExportWorkbook
                     BorderId = 0,
                     FormatId = 0
                 };
-                if (normal == 1)
+                if (wrapped == 1)
                 {
                     cellFormat.Alignment = new Alignment { WrapText = true };
                     cellFormat.ApplyAlignment = true;

@@ -64,7 +64,7 @@ public sealed class SlanetPlusTableStructureRecognizer : ITableStructureFallback
         dictionary.AddRange(characters.Split('\n'));
         dictionary.Add("eos");
 
-        var classes = structureOutput.Dimensions[1];
+        var sequenceLength = structureOutput.Dimensions[1];
         var vocabulary = structureOutput.Dimensions[2];
         var endIndex = dictionary.IndexOf("eos");
         var decoded = new List<DecodedToken>();
@@ -72,7 +72,7 @@ public sealed class SlanetPlusTableStructureRecognizer : ITableStructureFallback
         // Box outputs are fractions of the longer side, because Preprocess scales that side to
         // InputSize and pads the other with zeros. For a 976x488 crop, 0.5 maps back to pixel 488.
         var coordinateScale = Math.Max(prepared.Image.Width, prepared.Image.Height);
-        for (var sequence = 0; sequence < classes; sequence++)
+        for (var sequence = 0; sequence < sequenceLength; sequence++)
         {
             cancellationToken.ThrowIfCancellationRequested();
             var selected = 0;
@@ -338,10 +338,10 @@ public sealed class SlanetPlusTableStructureRecognizer : ITableStructureFallback
         // The block with the most rows wins, and ties go to the one with more boxes.
         var largestSequence = sequences.OrderByDescending(sequence => sequence.Count).ThenByDescending(sequence => sequence.Sum(row => row.Count)).First();
         if (largestSequence.Count < 2) return null;
-        var columns = largestSequence.SelectMany(row => row).ToList();
+        var blockBoxes = largestSequence.SelectMany(row => row).ToList();
         var padding = Math.Max(8, medianHeight);
-        return ClampRegion(columns.Min(box => box.Left) - padding, columns.Min(box => box.Top) - padding,
-            columns.Max(box => box.Right) + padding, columns.Max(box => box.Bottom) + padding, image.Size());
+        return ClampRegion(blockBoxes.Min(box => box.Left) - padding, blockBoxes.Min(box => box.Top) - padding,
+            blockBoxes.Max(box => box.Right) + padding, blockBoxes.Max(box => box.Bottom) + padding, image.Size());
     }
 
     private static Rect ClampRegion(int left, int top, int right, int bottom, Size size)

@@ -16,9 +16,9 @@ public sealed class LoginStorageService : ILoginStorageService
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BatchTableRecognition", "login.dat");
     private static readonly JsonSerializerSettings JsonSettings = new() { DateTimeZoneHandling = DateTimeZoneHandling.Utc };
 
-    public void Save(LoginCache token)
+    public void Save(LoginCache cache)
     {
-        var plain = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(token, JsonSettings));
+        var plain = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(cache, JsonSettings));
         var protectedBytes = ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser);
         Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
         File.WriteAllBytes(FilePath, protectedBytes);

@@ -10,7 +10,7 @@ public interface ILoginStorageService
     /// <summary>
     /// Save replaces any stored cache; Load returns null when nothing is stored.
     /// </summary>
-    void Save(LoginCache token);
+    void Save(LoginCache cache);
     LoginCache? Load();
     void Clear();
 }

@@ -13,11 +13,9 @@ using BatchTableRecognition.Services.Interfaces;
 using BatchTableRecognition.Services.Network;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.Win32;
 using OpenCvSharp;
 using ContentDialogResult = Wpf.Ui.Controls.ContentDialogResult;
-using DialogOpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using DialogOpenFolderDialog = Microsoft.Win32.OpenFolderDialog;
-using DialogSaveFileDialog = Microsoft.Win32.SaveFileDialog;
 
 namespace BatchTableRecognition.ViewModels;
 
@@ -134,7 +132,7 @@ public partial class FileRecognitionViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanEditQueue))]
     private async Task Import()
     {
-        var dialog = new DialogOpenFileDialog
+        var dialog = new OpenFileDialog
         {
             Multiselect = true,
             Filter = LocalizationService.Current["Ui.FileRecognitionViewModel.Import.Text01"]
@@ -146,7 +144,7 @@ public partial class FileRecognitionViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanEditQueue))]
     private async Task ImportFolder()
     {
-        var dialog = new DialogOpenFolderDialog
+        var dialog = new OpenFolderDialog
         {
             Title = LocalizationService.Current["Ui.FileRecognitionViewModel.ImportFolder.Text01"],
             Multiselect = false
@@ -779,14 +777,14 @@ public partial class FileRecognitionViewModel : ObservableObject
         string target;
         if (separate)
         {
-            var folder = new DialogOpenFolderDialog { Title = LocalizationService.Current["Ui.FileRecognitionViewModel.ExportResults.Text10"] };
+            var folder = new OpenFolderDialog { Title = LocalizationService.Current["Ui.FileRecognitionViewModel.ExportResults.Text10"] };
             if (folder.ShowDialog() != true)
                 return;
             target = folder.FolderName;
         }
         else
         {
-            var save = new DialogSaveFileDialog
+            var save = new SaveFileDialog
             {
                 Filter = LocalizationService.Current["Ui.FileRecognitionViewModel.ExportResults.Text01"],
                 FileName = $"OCR_Result_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx",

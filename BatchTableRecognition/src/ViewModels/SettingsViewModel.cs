@@ -20,7 +20,6 @@ using Button = System.Windows.Controls.Button;
 using MessageBoxResult = System.Windows.MessageBoxResult;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using MessageBoxButton = System.Windows.MessageBoxButton;
-using MessageBox = BatchTableRecognition.Services.AppMessageBox;
 
 namespace BatchTableRecognition.ViewModels
 {
@@ -398,8 +397,7 @@ namespace BatchTableRecognition.ViewModels
             if (IsTestingConnection)
                 return false;
 
-            var engine = GetSelectedEngine();
-            return engine?.IsAvailable == true;
+            return GetSelectedEngine()?.IsAvailable == true;
         }
 
         [RelayCommand]
@@ -753,8 +751,7 @@ namespace BatchTableRecognition.ViewModels
             if (defaultOption is not null)
                 return defaultOption;
 
-            var firstEnabledOption = InterfaceOptions.FirstOrDefault(option => option.IsEnabled);
-            return firstEnabledOption ?? InterfaceOptions.FirstOrDefault();
+            return InterfaceOptions.FirstOrDefault(option => option.IsEnabled) ?? InterfaceOptions.FirstOrDefault();
         }
     }
 }

@@ -67,7 +67,7 @@ public partial class TableCellSelectorViewModel : ObservableObject
 
     public ICollectionView FilteredItems { get; }
 
-    public ObservableCollection<TableCell> SelectedAnchors { get; } = new();
+    public ObservableCollection<TableCell> SelectedCells { get; } = new();
 
     /// <summary>
     /// Recounted on every read, which is linear in Items.
@@ -103,14 +103,14 @@ public partial class TableCellSelectorViewModel : ObservableObject
     public void CommitSelection()
     {
         // Cleared first so that committing again does not add anchors twice.
-        SelectedAnchors.Clear();
+        SelectedCells.Clear();
 
         foreach (TableCellSelectionItem item in Items.Where(item => item.IsSelected))
         {
             // The trimmed name is written into the shared cell model only here, on commit.
             // Unselected cells keep their old ExportName.
             item.Cell.ExportName = item.Name.Trim();
-            SelectedAnchors.Add(item.Cell);
+            SelectedCells.Add(item.Cell);
         }
     }
 

@@ -23,12 +23,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using OpenCvSharp;
 using Wpf.Ui.Controls;
-using DialogOpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using DialogSaveFileDialog = Microsoft.Win32.SaveFileDialog;
-using DialogOpenFolderDialog = Microsoft.Win32.OpenFolderDialog;
-using Dialog = Wpf.Ui.Controls;
 using Timer = System.Timers.Timer;
-using Mat = OpenCvSharp.Mat;
 using Point = System.Windows.Point;
 using Rect = OpenCvSharp.Rect;
 using Size = System.Drawing.Size;
@@ -343,7 +338,7 @@ namespace BatchTableRecognition.ViewModels
                 return;
             }
 
-            var dialog = new DialogOpenFileDialog
+            var dialog = new OpenFileDialog
             {
                 Filter = LocalizationService.Current["Ui.FileRecognitionViewModel.Import.Text01"]
             };
@@ -484,7 +479,7 @@ namespace BatchTableRecognition.ViewModels
             {
                 // The selection is stored in row-major order, whatever order the cells were
                 // clicked in. Template definitions are later rebound to cells by this position.
-                var sorted = vm.SelectedAnchors.OrderBy(c => c.RowIndex).ThenBy(c => c.ColumnIndex);
+                var sorted = vm.SelectedCells.OrderBy(c => c.RowIndex).ThenBy(c => c.ColumnIndex);
                 Anchors.Clear();
                 foreach (var c in sorted)
                 {
@@ -507,7 +502,7 @@ namespace BatchTableRecognition.ViewModels
 
             if (win.ShowDialog() == true)
             {
-                var sorted = vm.SelectedAnchors.OrderBy(c => c.RowIndex).ThenBy(c => c.ColumnIndex);
+                var sorted = vm.SelectedCells.OrderBy(c => c.RowIndex).ThenBy(c => c.ColumnIndex);
                 Tables.Clear();
                 foreach (var c in sorted)
                 {
@@ -545,7 +540,7 @@ namespace BatchTableRecognition.ViewModels
         [RelayCommand]
         private async Task AddFiles()
         {
-            var dialog = new DialogOpenFileDialog
+            var dialog = new OpenFileDialog
             {
                 Multiselect = true,
                 Filter = LocalizationService.Current["Ui.TemplateRecognitionViewModel.AddFiles.Text01"]
@@ -560,7 +555,7 @@ namespace BatchTableRecognition.ViewModels
         [RelayCommand]
         private async Task AddFolder()
         {
-            var dlg = new DialogOpenFolderDialog
+            var dlg = new OpenFolderDialog
             {
                 Title = LocalizationService.Current["Ui.FileRecognitionViewModel.ImportFolder.Text01"],
                 Multiselect = false
@@ -722,7 +717,7 @@ namespace BatchTableRecognition.ViewModels
             }
             else
             {
-                var dialog = new DialogOpenFileDialog { Multiselect = true, Filter = LocalizationService.Current["Ui.FileRecognitionViewModel.Import.Text01"] };
+                var dialog = new OpenFileDialog { Multiselect = true, Filter = LocalizationService.Current["Ui.FileRecognitionViewModel.Import.Text01"] };
                 if (dialog.ShowDialog() != true)
                 {
                     return;
@@ -770,14 +765,14 @@ namespace BatchTableRecognition.ViewModels
                     LocalizationService.Current["Ui.AppDialogService.Confirm.Text02"]);
                 // Only the Secondary button continues. Closing the dialog or any other choice
                 // cancels the batch.
-                if (proceed != Dialog.ContentDialogResult.Secondary)
+                if (proceed != ContentDialogResult.Secondary)
                 {
                     Status = LocalizationService.Current["Ui.TemplateRecognitionViewModel.BatchRecognize.Text08"];
                     return;
                 }
             }
 
-            var dialog2 = new DialogSaveFileDialog
+            var saveDialog = new SaveFileDialog
             {
                 Title = LocalizationService.Current["Ui.TemplateRecognitionViewModel.BatchRecognize.Text09"],
                 Filter = LocalizationService.Current["Ui.FileRecognitionViewModel.ExportResults.Text01"],
@@ -787,12 +782,12 @@ namespace BatchTableRecognition.ViewModels
                 InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop)
             };
 
-            if (dialog2.ShowDialog() != true)
+            if (saveDialog.ShowDialog() != true)
             {
                 return;
             }
 
-            var outputPath = dialog2.FileName;
+            var outputPath = saveDialog.FileName;
             LastOutputPath = outputPath;
 
             var sw = Stopwatch.StartNew();
@@ -1222,11 +1217,11 @@ namespace BatchTableRecognition.ViewModels
                 LocalizationService.Current["Ui.TemplateRecognitionViewModel.ShowBatchResultAsync.Text29"],
                 LocalizationService.Current["Ui.TemplateRecognitionViewModel.ShowBatchResultAsync.Text30"]);
 
-            if (choice == Dialog.ContentDialogResult.Primary)
+            if (choice == ContentDialogResult.Primary)
             {
                 RecognitionService.OpenResult(result.OutputPath);
             }
-            else if (choice == Dialog.ContentDialogResult.Secondary)
+            else if (choice == ContentDialogResult.Secondary)
             {
                 RecognitionService.OpenResult(result.OutputPath, openFolder: true);
             }
@@ -1495,9 +1490,7 @@ namespace BatchTableRecognition.ViewModels
 
             // The first cell whose box contains the point wins. A point outside every box clears
             // the selection.
-            var hit = CurrentGrid.Cells.FirstOrDefault(c => c.BoundingBox.Contains(x, y));
-
-            SelectedCell = hit;
+            SelectedCell = CurrentGrid.Cells.FirstOrDefault(c => c.BoundingBox.Contains(x, y));
         }
     }
 }

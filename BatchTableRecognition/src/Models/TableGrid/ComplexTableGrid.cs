@@ -862,7 +862,7 @@ public class ComplexTableGrid
 
     private async Task EnhanceDiagonalHeadersWithLocalOcrAsync(Mat src, IOcrEngine ocr, System.Threading.CancellationToken cancellationToken, OcrRecoverySession session)
     {
-        var diagonalCells = Cells.Where(n => n.HasDiagonalHeader).ToList();
+        var diagonalCells = Cells.Where(cell => cell.HasDiagonalHeader).ToList();
         foreach (var cell in diagonalCells)
         {
             var cellRect = ClampToImage(cell.BoundingBox, src.Size());
@@ -892,9 +892,9 @@ public class ComplexTableGrid
 
         // The other headers in a row holding a diagonal header are re-read as independent small regions.
         // When at least two of them read as dates (N日), a header read as N旧 is repaired to N日.
-        foreach (var rowIndex in diagonalCells.Select(p => p.RowIndex).Distinct())
+        foreach (var rowIndex in diagonalCells.Select(cell => cell.RowIndex).Distinct())
         {
-            var peerHeaders = Cells.Where(r => r.RowIndex == rowIndex && !r.HasDiagonalHeader).ToList();
+            var peerHeaders = Cells.Where(cell => cell.RowIndex == rowIndex && !cell.HasDiagonalHeader).ToList();
             foreach (var header in peerHeaders)
             {
                 var headerRect = ClampToImage(header.BoundingBox, src.Size());
@@ -903,11 +903,11 @@ public class ComplexTableGrid
                 if (!string.IsNullOrWhiteSpace(headerText)) header.Text = headerText;
             }
 
-            if (peerHeaders.Count(s => System.Text.RegularExpressions.Regex.IsMatch(s.Text.Trim(), @"^\d+日$")) >= 2)
-                foreach (var history in peerHeaders.Where(t => System.Text.RegularExpressions.Regex.IsMatch(t.Text.Trim(), @"^\d+旧$")))
+            if (peerHeaders.Count(header => System.Text.RegularExpressions.Regex.IsMatch(header.Text.Trim(), @"^\d+日$")) >= 2)
+                foreach (var misreadHeader in peerHeaders.Where(header => System.Text.RegularExpressions.Regex.IsMatch(header.Text.Trim(), @"^\d+旧$")))
                 {
-                    var text = history.Text.Trim();
-                    history.Text = text[..^1] + "日"; // 7旧 is 7日: repair only the stable trailing OCR character.
+                    var text = misreadHeader.Text.Trim();
+                    misreadHeader.Text = text[..^1] + "日"; // 7旧 is 7日: repair only the stable trailing OCR character.
                 }
         }
     }

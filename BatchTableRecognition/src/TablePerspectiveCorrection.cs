@@ -95,7 +95,7 @@ namespace BatchTableRecognition
                 var approx = Cv2.ApproxPolyDP(maxContour, epsilon, true);
                 // Computed before approx may be replaced, so it holds the near-level case even
                 // after the step-9 fallback.
-                var hasSmallDistanceToOriginalRect = Math.Abs(angle) < 0.3;
+                var isNearLevel = Math.Abs(angle) < 0.3;
 
                 // 8. 小角度且本来是直角矩形时，优先使用规整四边形；复杂表格不重新拟合。
                 if (Math.Abs(angle) < 0.3)
@@ -111,16 +111,16 @@ namespace BatchTableRecognition
                     var candidate = SortCorners(approx);
                     // This takes the largest vertical drift along the top or bottom edge and the
                     // largest horizontal drift along the left or right edge, in pixels.
-                    var maximumSide = Math.Max(
+                    var maxEdgeDrift = Math.Max(
                         Math.Max(Math.Abs(candidate[0].Y - candidate[1].Y),
                             Math.Abs(candidate[3].Y - candidate[2].Y)),
                         Math.Max(Math.Abs(candidate[0].X - candidate[3].X),
                             Math.Abs(candidate[1].X - candidate[2].X)));
-                    var longEdge = Math.Min(minRect.Size.Width, minRect.Size.Height);
+                    var shorterSide = Math.Min(minRect.Size.Width, minRect.Size.Height);
                     // A warp is only worthwhile when the quad is skewed by at least 6 px, or by
                     // 0.3% of the rect's shorter side if that is larger. For a 3000 px side the
                     // threshold is 9 px.
-                    if (maximumSide < Math.Max(6d, longEdge * 0.003))
+                    if (maxEdgeDrift < Math.Max(6d, shorterSide * 0.003))
                         return src.Clone();
                 }
 
@@ -180,7 +180,7 @@ namespace BatchTableRecognition
 
                     // A near-level warp is kept only if it measurably repairs the detected grid.
                     // Otherwise the untouched page is returned.
-                    if (hasSmallDistanceToOriginalRect &&
+                    if (isNearLevel &&
                         !ImprovesConflictingRuledGrid(src, dst))
                     {
                         dst.Dispose();

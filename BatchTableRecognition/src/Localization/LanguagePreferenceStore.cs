@@ -100,11 +100,11 @@ public sealed class LanguagePreferenceStore(string path)
     }
 
     public static string Resolve(
-        string? stable, string? configured, bool existing, string? previous, string systemLanguage, string? installerLanguage = null)
+        string? stored, string? configured, bool existing, string? previous, string systemLanguage, string? installerLanguage = null)
     {
         // Priority: stored file, app setting, earlier installation, Chinese for any existing
         // install, installer choice, then system language.
-        if (stable is "zh-CN" or "en") return stable;
+        if (stored is "zh-CN" or "en") return stored;
         if (configured is "zh-CN" or "en") return configured;
         if (previous is "zh-CN" or "en") return previous;
         if (existing) return "zh-CN";

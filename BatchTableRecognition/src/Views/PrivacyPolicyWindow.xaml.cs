@@ -11,7 +11,7 @@ public partial class PrivacyPolicyWindow : FluentWindow
     {
         InitializeComponent();
         // Both placeholders get the same policy version string.
-        PolicyVersionText.Text = LocalizationService.Current.Format("Ui.PrivacyPolicyWindow.Text.Text01", ("p0", "2026-10-16.1"), ("p1", "2026-10-16.1"));
+        PolicyVersionText.Text = LocalizationService.Current.Format("Ui.PrivacyPolicyWindow.Text.Text01", ("p0", Services.PrivacyPolicyService.CurrentVersion), ("p1", Services.PrivacyPolicyService.CurrentVersion));
         // With acceptance required, only Decline and Accept are shown; otherwise only Close, so
         // the window shows a single way to answer.
         DeclineButton.Visibility = requireAcceptance ? Visibility.Visible : Visibility.Collapsed;

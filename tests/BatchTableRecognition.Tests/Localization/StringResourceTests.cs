@@ -78,8 +78,8 @@ public class StringResourceTests
     [InlineData(null, null, false, null, "zh_TW", "zh-CN")]       // a Chinese system language
     [InlineData(null, null, false, null, "de-DE", "en")]          // any other system language
     [InlineData("fr", "", false, null, "de-DE", "en")]            // unsupported values are ignored
-    public void Resolve_follows_the_preference_order(string? stable, string? configured, bool existing, string? previous, string system, string expected) =>
-        Assert.Equal(expected, LanguagePreferenceStore.Resolve(stable, configured, existing, previous, system));
+    public void Resolve_follows_the_preference_order(string? stored, string? configured, bool existing, string? previous, string system, string expected) =>
+        Assert.Equal(expected, LanguagePreferenceStore.Resolve(stored, configured, existing, previous, system));
 
     [Fact]
     public void Resolve_takes_the_installer_choice_before_the_system_language() =>

@@ -36,12 +36,12 @@ namespace BatchTableRecognition.Views.Dialogs
                 // Runs the command only when CanExecute allows it, so Enter does nothing while
                 // login is not permitted. A null command also leaves the key unhandled.
                 case Key.Return when DataContext is LoginDialogViewModel vm
-                                     && (((ICommand)vm.LoginCommand)?.CanExecute(null) ?? false):
-                    ((ICommand)vm.LoginCommand).Execute(null);
+                                     && (vm.LoginCommand?.CanExecute(null) ?? false):
+                    vm.LoginCommand.Execute(null);
                     break;
                 case Key.Escape when DataContext is LoginDialogViewModel vm
-                                     && (((ICommand)vm.CancelCommand)?.CanExecute(null) ?? false):
-                    ((ICommand)vm.CancelCommand).Execute(null);
+                                     && (vm.CancelCommand?.CanExecute(null) ?? false):
+                    vm.CancelCommand.Execute(null);
                     break;
             }
         }

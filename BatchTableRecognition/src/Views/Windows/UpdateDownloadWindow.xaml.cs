@@ -4,7 +4,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using BatchTableRecognition.Localization;
 using Wpf.Ui.Appearance;
-using WpfColor = System.Windows.Media.Color;
 
 namespace BatchTableRecognition.Views.Windows;
 
@@ -93,14 +92,14 @@ public partial class UpdateDownloadWindow
             ApplicationThemeManager.GetAppTheme() == ApplicationTheme.HighContrast;
         var dark = ApplicationThemeManager.GetAppTheme() == ApplicationTheme.Dark;
         var background = highContrast ? SystemColors.WindowColor : dark
-            ? WpfColor.FromRgb(32, 32, 32) : WpfColor.FromRgb(249, 249, 249);
+            ? Color.FromRgb(32, 32, 32) : Color.FromRgb(249, 249, 249);
         var foreground = highContrast ? SystemColors.WindowTextColor : dark
-            ? WpfColor.FromRgb(245, 245, 245) : WpfColor.FromRgb(27, 27, 27);
+            ? Color.FromRgb(245, 245, 245) : Color.FromRgb(27, 27, 27);
         // Rebuilds each color from RGB alone, which drops alpha, so system colors can never make
         // the window translucent.
-        Background = new SolidColorBrush(WpfColor.FromRgb(
+        Background = new SolidColorBrush(Color.FromRgb(
             background.R, background.G, background.B));
-        Foreground = new SolidColorBrush(WpfColor.FromRgb(
+        Foreground = new SolidColorBrush(Color.FromRgb(
             foreground.R, foreground.G, foreground.B));
         ContentRoot.Background = Background;
     }

@@ -77,16 +77,16 @@ internal static class FreePoolEmptyNumberRecovery
         int slot = 0;
         foreach (var item in found)
         {
-            using var cell = new Mat(image, item.Ink);
+            using var inkCrop = new Mat(image, item.Ink);
             using var gray = new Mat();
-            Cv2.CvtColor(cell, gray, ColorConversionCodes.BGR2GRAY);
+            Cv2.CvtColor(inkCrop, gray, ColorConversionCodes.BGR2GRAY);
             Cv2.Normalize(gray, gray, 0, 255, NormTypes.MinMax);
             using var enlarged = new Mat(); Cv2.Resize(gray, enlarged, new Size(Math.Max(1,
                 (int)Math.Round(gray.Width * (72.0 / gray.Height))), 72), 0, 0, InterpolationFlags.Cubic);
             using var bgr = new Mat(); Cv2.CvtColor(enlarged, bgr, ColorConversionCodes.GRAY2BGR);
             var rect = new Rect(image.Width + 24 + (256 - bgr.Width) / 2, slot * 160 + 44,
                 bgr.Width, bgr.Height);
-            using var d = new Mat(composite, rect); bgr.CopyTo(d);
+            using var destination = new Mat(composite, rect); bgr.CopyTo(destination);
             placements.Add((rect, item.Ink)); slot++;
         }
         try

@@ -83,7 +83,7 @@ public static class AccuracyTargetSelector
         int[] heights = cell.Words.Select(w => w.BoundingBox.Height).Where(h => h > 0).Order().ToArray();
         // Median word height sets the expected glyph size; 20 pixels is used when no word has a
         // positive height.
-        double text = heights.Length == 0 ? 20 : heights[heights.Length / 2];
+        double textHeight = heights.Length == 0 ? 20 : heights[heights.Length / 2];
         for (int label = 1; label < count; label++)
         {
             int x = stats.At<int>(label, (int)ConnectedComponentsTypes.Left), y = stats.At<int>(label, (int)ConnectedComponentsTypes.Top), w = stats.At<int>(label, (int)ConnectedComponentsTypes.Width),
@@ -98,8 +98,8 @@ public static class AccuracyTargetSelector
                                                 && (expanded & component) is var overlap && overlap.Width * overlap.Height >= w * h * .75);
             if (covered) continue;
             uncovered++;
-            bool plausibleText = h >= Math.Max(8, text * .5) && h <= text * 1.6 && w >= Math.Max(3, text * .25)
-                                 && area >= Math.Max(16, text * text * .06);
+            bool plausibleText = h >= Math.Max(8, textHeight * .5) && h <= textHeight * 1.6 && w >= Math.Max(3, textHeight * .25)
+                                 && area >= Math.Max(16, textHeight * textHeight * .06);
             // A single stray mark is tolerated unless its size matches the median text height; two
             // uncovered marks always count.
             if (uncovered >= 2 || plausibleText) return true;

@@ -340,9 +340,9 @@ internal static partial class CellImageCompletionRecovery
             if (grid.Cells.Any(other => !ReferenceEquals(other, cell) &&
                 (other.BoundingBox & source).Width > 0 && (other.BoundingBox & source).Height > 0)) continue;
             var circle = HasPrintedCircle(image, source);
-            var local = circledCodeColumns.Contains(cell.ColumnIndex) && circle;
+            var circledCode = circledCodeColumns.Contains(cell.ColumnIndex) && circle;
             // Printed circles outside circled-code columns are ignored.
-            if (circle && !local) continue;
+            if (circle && !circledCode) continue;
             var uncovered = ink.Clone();
             try
             {
@@ -385,14 +385,14 @@ internal static partial class CellImageCompletionRecovery
                                            char.IsWhiteSpace(c) || c is >= '\u4e00' and <= '\u9fff')) &&
                                        cell.Words.Any(w => w.HasConfidence && double.IsFinite(w.Confidence) &&
                                            w.Confidence is >= 0 and < 0.8 && w.Text.Count(c => c is >= '\u4e00' and <= '\u9fff') == 2);
-                var unreadCode = local && (!CircledCodeRecovery.IsCode(cell.Text.Trim()) || !cell.HasConfidence ||
+                var unreadCode = circledCode && (!CircledCodeRecovery.IsCode(cell.Text.Trim()) || !cell.HasConfidence ||
                                            cell.Confidence < 0.8);
                 if (!clippedOrUndercounted && !unreadCode && !visibleGlyphMiss) continue;
                 // A circled code read with confidence 0.8 or more and no ink miss needs no
                 // recheck.
-                if (local && !clippedOrUndercounted && cell.Text.Length > 0 && cell.Text[0] is >= (char)0x2460 and <= (char)0x2473 &&
+                if (circledCode && !clippedOrUndercounted && cell.Text.Length > 0 && cell.Text[0] is >= (char)0x2460 and <= (char)0x2473 &&
                     cell.HasConfidence && cell.Confidence >= 0.8) continue;
-                if (local && CircledCodeRecovery.IsCode(cell.Text.Trim()) &&
+                if (circledCode && CircledCodeRecovery.IsCode(cell.Text.Trim()) &&
                     cell.HasConfidence && cell.Confidence >= 0.8) continue;
                 var hasUncoveredLine = lines.Any(UncoveredLine);
                 // Strong candidates are empty cells or ones with clear evidence of unread ink; the
@@ -400,7 +400,7 @@ internal static partial class CellImageCompletionRecovery
                 var strong = string.IsNullOrWhiteSpace(cell.Text) || minimumCharacters < cuts &&
                              aggregateThresholdMiss || hasUncoveredLine || unreadCode ||
                              visibleGlyphMiss;
-                candidates.Add(new Candidate(cell, source, local, lines.ToArray(), cuts, strong, oversizedGlyph,
+                candidates.Add(new Candidate(cell, source, circledCode, lines.ToArray(), cuts, strong, oversizedGlyph,
                     oversizedGlyph && !aggregateThresholdMiss && !unreadCode, visibleGlyphMiss));
             }
             finally

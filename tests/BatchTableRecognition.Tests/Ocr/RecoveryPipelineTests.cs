@@ -65,6 +65,20 @@ public class RecoveryPipelineTests
     }
 
     [Fact]
+    public async Task FillsAnEmptyCellHoldingLetterSpacedText()
+    {
+        string[][] rows = [["Apple", "A      B"], ["Lemon", "Grape"], ["Melon", "Peach"], ["Mango", "Olive"]];
+        using var image = TestImages.DrawTable(rows);
+        var grid = DrawnTable.Grid();
+        var engine = new ReaderEngine();
+        var firstPass = (await engine.RecognizeWithBoxAsync(image.Png())).Where(w => w.BoundingBox.X < 260).ToList();
+
+        await grid.FillCellsTextFromOcrWordsAsync(image, firstPass, engine);
+
+        Assert.Equal("AB", grid.GetCell(0, 1)!.Text.Replace(" ", ""));
+    }
+
+    [Fact]
     public void AWordMergedAcrossAGutterIsSplitAtItsSpace()
     {
         using var image = TestImages.DrawTable([[" ", " "]], 160);

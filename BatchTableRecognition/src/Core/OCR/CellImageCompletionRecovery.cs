@@ -400,7 +400,7 @@ internal static partial class CellImageCompletionRecovery
                 var strong = string.IsNullOrWhiteSpace(cell.Text) || minimumCharacters < cuts &&
                              aggregateThresholdMiss || hasUncoveredLine || unreadCode ||
                              visibleGlyphMiss;
-                candidates.Add(new Candidate(cell, source, circledCode, lines.ToArray(), cuts, strong, oversizedGlyph,
+                candidates.Add(new Candidate(cell, source, circledCode, lines.ToArray(), minimumCharacters, strong, oversizedGlyph,
                     oversizedGlyph && !aggregateThresholdMiss && !unreadCode, visibleGlyphMiss));
             }
             finally

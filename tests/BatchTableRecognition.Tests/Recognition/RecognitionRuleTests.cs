@@ -1,4 +1,5 @@
 using BatchTableRecognition.Core.ImageProcessing;
+using BatchTableRecognition.Models;
 using BatchTableRecognition.Models.TableGrid;
 using BatchTableRecognition.Services;
 using OpenCvSharp;
@@ -101,6 +102,37 @@ public class RecognitionRuleTests
         Assert.True(oneRow.ShouldTryFallback && oneRow.Score <= 0.6);
         Assert.Contains("存在重复单元格位置", repeated.Warnings);
         Assert.True(repeated.ShouldTryFallback);
+    }
+
+    [Fact]
+    public void A_model_grid_is_aligned_to_the_page_rulings_when_a_title_stands_above_the_table()
+    {
+        string[][] rows = [["Apple", "Pear", "Plum"], ["Lemon", "Grape", "Kiwi"], ["Melon", "Peach", "Lime"], ["Mango", "Olive", "Fig"]];
+        // Rulings only, every 70 px from y 40; a title word above the table.
+        using var page = new Mat(360, 740, MatType.CV_8UC3, Scalar.White);
+        var words = new List<OcrWord>();
+        void Write(string text, int x, int baseline)
+        {
+            Cv2.PutText(page, text, new Point(x, baseline), HersheyFonts.HersheySimplex, 1.0, Scalar.Black, 2, LineTypes.AntiAlias);
+            var size = Cv2.GetTextSize(text, HersheyFonts.HersheySimplex, 1.0, 2, out _);
+            words.Add(new OcrWord { Text = text, BoundingBox = new Rect(x, baseline - size.Height, size.Width, size.Height), Confidence = 0.99, HasConfidence = true });
+        }
+        Write("Fruit", 60, 28);
+        for (var r = 0; r <= rows.Length; r++)
+            Cv2.Line(page, new Point(40, 40 + r * 70), new Point(700, 40 + r * 70), Scalar.Black, 2);
+        for (var r = 0; r < rows.Length; r++)
+            for (var c = 0; c < 3; c++)
+                Write(rows[r][c], 60 + c * 220, 87 + r * 70);
+        // The model's second row is squeezed above its text, which it hands to the third row.
+        int[] edges = [40, 100, 140, 230, 320];
+        var grid = ComplexTableGrid.FromRects(Enumerable.Range(0, 12)
+            .Select(i => new Rect(40 + i % 3 * 220, edges[i / 3], 220, edges[i / 3 + 1] - edges[i / 3])).ToList());
+        grid.DetectionMethod = "slanet-plus";
+
+        grid.FillCellsTextFromOcrWords(page, words);
+
+        Assert.Equal("slanet-image-aligned", grid.DetectionMethod);
+        Assert.Equal(rows, Enumerable.Range(0, 4).Select(r => Enumerable.Range(0, 3).Select(c => grid.GetCell(r, c)!.Text).ToArray()));
     }
 
     [Theory]

@@ -218,7 +218,7 @@ internal static class SparseModelGridRefiner
     }
     /// <summary>
     /// Returns the candidate with the largest overlap area; ties keep input order and no overlap
-    /// still returns the first candidate.
+    /// returns null.
     /// </summary>
-    internal static TableCell? CellResolver(IEnumerable<TableCell> candidates, Rect box) => candidates.OrderByDescending(c => { var r = c.BoundingBox & box; return (double)r.Width * r.Height; }).FirstOrDefault();
+    internal static TableCell? CellResolver(IEnumerable<TableCell> candidates, Rect box) => candidates.Where(c => c.BoundingBox.IntersectsWith(box)).OrderByDescending(c => { var r = c.BoundingBox & box; return (double)r.Width * r.Height; }).FirstOrDefault();
 }

@@ -10,7 +10,8 @@ namespace BatchTableRecognition.Helpers;
 public class ThemeToIndexConverter : IValueConverter
 {
     /// <summary>
-    /// Light 0, Dark 1, HighContrast 2; any value whose text is "System" maps to 3, all else to 0.
+    /// Light 0, Dark 1, HighContrast 2; Unknown (follow the system, as ConvertBack stores it) or any
+    /// value whose text is "System" maps to 3, all else to 0.
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
@@ -19,6 +20,7 @@ public class ThemeToIndexConverter : IValueConverter
             ApplicationTheme.Light => 0,
             ApplicationTheme.Dark => 1,
             ApplicationTheme.HighContrast => 2,
+            ApplicationTheme.Unknown => 3,
             _ => value?.ToString() == "System" ? 3 : 0, // 其他值默认浅色
         };
     }

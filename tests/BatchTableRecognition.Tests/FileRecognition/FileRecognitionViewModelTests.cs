@@ -187,19 +187,22 @@ public sealed class FileRecognitionViewModelTests : IDisposable
             drawn.CopyTo(sheet[new Rect(0, 0, drawn.Width, drawn.Height)]);
         var page = Write("page.png", sheet);
         File.Copy(page, Path.Combine(_directory, "page copy.png"));
+        // An empty image file can't be read, and is left out of the scan.
+        var empty = Path.Combine(_directory, "empty.png");
+        File.WriteAllBytes(empty, []);
         await vm.AddFilesAsync([table, Path.Combine(_directory, "table copy.png"),
             Write("other.png", TestImages.DrawText("Invoice 2048", "Total 99", "Paid")),
             Write("blank.png", new Mat(400, 400, MatType.CV_8UC3, Scalar.White)),
-            page, Path.Combine(_directory, "page copy.png")]);
+            page, Path.Combine(_directory, "page copy.png"), empty]);
 
         var scan = await vm.ScanDuplicatesAsync(vm.Files.ToList());
 
         Assert.Equal(2, scan.Groups.Count);
         Assert.Equal(["table.png", "table copy.png"], scan.Groups[0].Members.Select(m => m.File.FileName));
         Assert.Equal(["page.png", "page copy.png"], scan.Groups[1].Members.Select(m => m.File.FileName));
-        Assert.Equal([true, true, false, false, true, true], vm.Files.Select(f => f.IsDuplicateSuspect));
+        Assert.Equal([true, true, false, false, true, true, false], vm.Files.Select(f => f.IsDuplicateSuspect));
         Assert.Equal(scan.Groups[0].Members[1].Note, vm.Files[1].DuplicateNote);
-        Assert.Equal([false, false, false, true, false, false], vm.Files.Select(f => f.IsFlatImage));
+        Assert.Equal([false, false, false, true, false, false, false], vm.Files.Select(f => f.IsFlatImage));
     }
 
     [Fact]
